@@ -1,0 +1,10 @@
+namespace SolutionsFrameworkService.Controllers
+{
+    /// <summary>
+    /// Implemented by controllers whose work can be forced to run again through the Force flag.
+    /// </summary>
+    interface IForceable
+    {
+        bool Force { get; set; }
+    }
+}
