@@ -529,7 +529,7 @@ namespace VellaTia.Controller
                 // dump out template for debugging
                 Logger.DebugExpensive(() =>
                 {
-                    Func<MatchData, string> recurseMatches = null;
+                    System.Func<MatchData, string> recurseMatches = null;
                     // ReSharper disable AccessToModifiedClosure
                     recurseMatches = matches =>
                     {

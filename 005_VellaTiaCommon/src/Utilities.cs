@@ -7,7 +7,7 @@ namespace VellaTia.Common
 
     public static class Utilities
     {
-        public static bool IsNullOrWhiteSpace(string source)
+        public static bool IsNullOrWhiteSpace(this string source)
         {
             // Trim removes all leading and trailing whitespace, so strings made only of spaces,
             // tabs or newlines count as blank.

@@ -20,8 +20,9 @@ namespace VellaTia.Harvesters
         {
             if (string.IsNullOrEmpty(uncShare))
             {
-                // A leading slash from a URI path is dropped, so "/C:/data" becomes "C:/data".
-                LedmFileDir = ledmDir.StartsWith("/") ? ledmDir.Substring(1) : ledmDir;
+                // A leading slash before a drive is dropped, so "/C:/data" becomes "C:/data"; a
+                // rooted path without a drive, "/data", stays as it is.
+                LedmFileDir = ledmDir.StartsWith("/") && ledmDir.IndexOf(':') == 2 ? ledmDir.Substring(1) : ledmDir;
             }
             else
             {
