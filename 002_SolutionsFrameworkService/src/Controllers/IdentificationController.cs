@@ -105,7 +105,7 @@ namespace SolutionsFrameworkService.Controllers
                         var identificationResults = CallProductIdentification(deviceResultsToIdentify);
                         // Only devices with an identification method and both a product name and
                         // number are kept, so unmatched devices are sent again on later updates.
-                        _identifiedDevices.AddRange(identificationResults.Where(x => x.ProductIdentification.IdMethod != ProductIdentificationMethod.NONE && !string.IsNullOrEmpty(x.ProductIdentification.ProductName) && !string.IsNullOrEmpty(x.ProductIdentification.ProductNumber)));
+                        _identifiedDevices.AddRange(identificationResults.Where(x => x.ProductIdentification.IdMethod != IdentificationMethod.UNIDENTIFIED && !string.IsNullOrEmpty(x.ProductIdentification.ProductName) && !string.IsNullOrEmpty(x.ProductIdentification.ProductNumber)));
                     }
 
                     SetResults(progressPercent, DateTime.UtcNow, _identifiedDevices);

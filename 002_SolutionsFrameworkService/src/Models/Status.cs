@@ -1,0 +1,9 @@
+namespace SolutionsFrameworkService.Models
+{
+    public enum Status
+    {
+        Success,
+        Fail,
+        Error
+    }
+}
