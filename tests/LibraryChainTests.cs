@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("STANDIN_DATA")]
     public class LibraryChainTests
     {
         private static TemplateFile Template(string fileName, params string[] names)
