@@ -98,7 +98,7 @@ namespace SolutionsFrameworkService.Controllers
             // On timeout every instance is cancelled, including ones that have already finished.
             foreach (var instance in Param.ProductInstances)
             {
-                _controller.CancelFindSolutionDocumentsAsync(instance);
+                _controller.CancelFindSolutionDocumentsAsync(HttpUtility.UrlDecode(instance.ToString()));
             }
         }
 
