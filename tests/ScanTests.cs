@@ -1,4 +1,5 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using System.Web;
 using Code;
+using Microsoft.CSharp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SolutionsFrameworkService;
@@ -18,13 +20,13 @@ namespace Tests
 {
     /// <summary>
     /// The service's scans in an application domain of their own, whose settings point the web
-    /// services at the given URL (the service reads its settings once per domain). Scan answers the
-    /// final ScanResult as the service's JSON.
+    /// services at the given URL. Scan answers the final ScanResult as the service's JSON.
     /// </summary>
     public sealed class ServiceDomain : MarshalByRefObject, IDisposable
     {
         private readonly AppDomain _domain;
         private readonly ServiceDomain _remote;
+        private readonly string _host;
 
         public ServiceDomain()
         {
@@ -32,12 +34,19 @@ namespace Tests
 
         public ServiceDomain(Uri webServices)
         {
-            var config = Path.Combine(TestWorld.Create(), "service.config");
-            File.WriteAllText(config, "<configuration><appSettings>" + string.Concat(
+            // Under Mono, once System.Web is loaded a domain reads its settings from the configuration
+            // of its entry program in its base folder (none here), so the domain first runs an empty
+            // program there whose configuration holds the URLs.
+            _host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host-" + Guid.NewGuid().ToString("N") + ".exe");
+            var compiled = new CSharpCodeProvider().CompileAssemblyFromSource(
+                new CompilerParameters { OutputAssembly = _host, GenerateExecutable = true }, "class Host { static void Main() { } }");
+            Assert.False(compiled.Errors.HasErrors);
+            File.WriteAllText(_host + ".config", "<configuration><appSettings>" + string.Concat(
                 new[] { "ProductIdentificationServiceBaseUri", "SoftwareLookupServiceBaseUri", "FenreLiaEnvironmentUri", "HarvesterTemplateServiceBaseUri" }
                     .Select(key => "<add key='" + key + "' value='" + webServices + "' />")) + "</appSettings></configuration>");
             _domain = AppDomain.CreateDomain("service", null,
-                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = _host + ".config" });
+            _domain.ExecuteAssembly(_host);
             _remote = (ServiceDomain)_domain.CreateInstanceAndUnwrap(GetType().Assembly.FullName, GetType().FullName);
         }
 
@@ -54,6 +63,8 @@ namespace Tests
         public void Dispose()
         {
             AppDomain.Unload(_domain);
+            File.Delete(_host);
+            File.Delete(_host + ".config");
         }
     }
 
@@ -138,6 +149,67 @@ namespace Tests
             var aclm = Create("aclm", query);
             Call(aclm, "AclmDetectionComplete", "<ISSUERESULT>");
             Assert.Equal("aclm_xml_parse_error", ((Exception)aclm.Results().Result).Message);
+        }
+
+        [Fact]
+        public void Identification_PairsEachDeviceWithTheProductTheServiceIdentifies()
+        {
+            var world = World("devices.xml", Devices);
+            File.WriteAllText(Path.Combine(world, "products.json"),
+                "[{'ProductNumber':'A1','ProductName':'LaserJet 400','ProductSeriesOid':11},{'ProductNumber':'B2','ProductName':'OfficeJet 90'}]".Replace('\'', '"'));
+            using (var web = new WebStandIn(world))
+            using (var service = new ServiceDomain(web.HttpUri))
+                foreach (var query in new[] { "", "&IdentifyAsDetected=true" })
+                {
+                    var results = service.Scan("identification", "?USB=true&SNMP=true&WSD=true&Lc=en&Cc=us" + query)["Result"];
+                    Assert.Equal(new[] { "S1", "S2", "S3" }, results.Select(r => (string)r["DeviceDetection"]["SerialNumber"]));
+                    Assert.Equal(new[] { "A1", "B2", null }, results.Select(r => (string)r["ProductIdentification"]["ProductNumber"]));
+                    Assert.Equal(new[] { IdentificationMethod.PRODUCT_NUMBER, IdentificationMethod.PRODUCT_NAME, IdentificationMethod.UNIDENTIFIED }
+                        .Select(m => (int)m), results.Select(r => (int)r["ProductIdentification"]["IdMethod"]));
+                    Assert.Equal(11, (int)results[0]["ProductIdentification"]["ProductSeriesOid"]);
+                }
+        }
+
+        [Fact]
+        public void Pit_ListsTheProductsSoftwareWithItsInstalledState()
+        {
+            var world = World("software.json", ("[{'productNumber':'P1','os':'win10','software':{'UpgradeCode':'{U1}','FriendlyName':'Driver','Type':'Driver','Version':'1.1'}}," +
+                "{'productNumber':'P1','os':'win10','software':{'UpgradeCode':'{U2}','FriendlyName':'App','Type':'Application','Version':'2.0'}}," +
+                "{'productNumber':'P1','os':'win10','software':{'UpgradeCode':'{U3}','FriendlyName':'Scan','Type':'Application','Version':'3.0'}}," +
+                "{'productNumber':'P1','os':'mac','software':{'UpgradeCode':'{U4}','FriendlyName':'Mac','Type':'Application','Version':'1.0'}}]").Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(world, "fusion.xml"), "<instances><instance upgradeCode='{U1}' friendlyName='Driver' type='driver' version='1.0' />" +
+                                                                 "<instance upgradeCode='{U2}' friendlyName='App' type='Driver' version='1.5' /></instances>");
+            File.WriteAllText(Path.Combine(world, "installed-products.txt"), "{U1} {P-U1} 1.1\n{U2} {P-U2} 2.0\n");
+            using (var web = new WebStandIn(world))
+            using (var service = new ServiceDomain(web.HttpUri))
+            {
+                var software = service.Scan("pit", "?ProductNumber=P1&OS=win10&LC=en&CC=us&Client=ssf")["Result"];
+                Assert.Equal(new[] { "Driver", "App", "Scan" }, software.Select(s => (string)s["FriendlyName"]));
+                Assert.Equal(new[] { "out of date", "current", "not installed" }, software.Select(s => (string)s["Status"]));
+                Assert.Equal(new[] { "1.0", "2.0", "" }, software.Select(s => (string)s["OldVersion"]));
+            }
+        }
+
+        [Fact]
+        public void MelvizaClient_FindsTheSolutionDocumentsOfTheProductInstance()
+        {
+            var world = World("documents.json", "[{'Id':'doc-1','Signature':{'Properties':{'alertCode':'65601','productLine':'SP'}}},{'Id':'doc-2','Signature':{'Properties':{'alertCode':'1'}}}]".Replace('\'', '"'));
+            Directory.CreateDirectory(Path.Combine(world, "templates"));
+            File.WriteAllText(Path.Combine(world, "templates", "SP.json"), ("{'ProductLine':'SP','Builders':[{'Service':'sfs','Files':[{'FileName':'/DevMgmt/ProductStatusDyn.xml'," +
+                "'Source':'ledm','MatchType':'xpath','Matches':{'Matches':[{'Name':'alertCode','MatchExpression':'//AlertCode'}]}}]}]}").Replace('\'', '"'));
+            var device = Path.Combine(world, "ledm", "printer9", "DevMgmt");
+            Directory.CreateDirectory(device);
+            File.WriteAllText(Path.Combine(device, "ProductStatusDyn.xml"), "<Status><AlertCode>65601</AlertCode></Status>");
+            using (var web = new WebStandIn(world))
+            using (var service = new ServiceDomain(web.HttpUri))
+            {
+                var instance = HttpUtility.UrlEncode("http://printer9/?productLine=SP&lc=en&cc=us");
+                var result = service.Scan("melvizaclient", "?Services=SFS&ProductInstances=" + instance)["Result"];
+
+                Assert.Equal("CompleteSuccess", (string)result["Status"]);
+                Assert.Equal("http://printer9/?productline=sp&lc=en&cc=us", (string)result["JsonResult"]["ProductInstance"]);
+                Assert.Equal("doc-1", (string)result["JsonResult"]["Solutions"]["Sfs"].Single()["Id"]);
+            }
         }
 
         [Fact]

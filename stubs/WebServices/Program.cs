@@ -5,6 +5,8 @@
 //   documents.json                 SolutionDocuments, each found by its Signature.Properties
 //   offers.json                    [{ "match": { key: value }, "offer": a CQSResult }]
 //   supplies.json                  [{ "id", "color", "result", "description" }] the known supplies
+//   products.json                  IdentifiedProducts, the catalogue of product identification
+//   software.json                  [{ "productNumber", "os", "software": a SwlsObject }] the software lookup's
 //   uploads/                       where uploaded files are stored
 //   downloads/                     files served to any GET no endpoint takes (the download site)
 //   reports.log                    one line per proxied request for another host
@@ -47,9 +49,10 @@ JsonArray ReadArray(string name)
         : new JsonArray();
 }
 
-// Every pair of the object stands in the query (keys without regard to case).
+// Every pair of the object stands in the query (without regard to case: the service lowercases
+// the product instances it hands on).
 bool AllInQuery(JsonNode pairs, IQueryCollection query) =>
-    pairs is JsonObject o && o.All(p => query[p.Key].Contains(p.Value?.ToString()));
+    pairs is JsonObject o && o.All(p => query[p.Key].Contains(p.Value?.ToString(), StringComparer.OrdinalIgnoreCase));
 
 IResult Json(JsonNode node) => Results.Text(node?.ToJsonString() ?? "null", "application/json");
 
@@ -121,6 +124,32 @@ app.MapPost("/qariproxy/api/Upload/Post", async (HttpRequest request) =>
     }
     return Results.Ok();
 });
+
+// Product identification: for each posted device (pk), in order, the catalogue's product whose
+// ProductNumber is the device's ModelNumber, else whose ProductName is its ModelName, else none.
+app.MapPost("/Solutions/ProductIdentification", async (HttpRequest request) =>
+{
+    var products = ReadArray("products.json");
+    var posted = await JsonNode.ParseAsync(request.Body, new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+    JsonNode Match(JsonNode device, string deviceField, string productField) =>
+        string.IsNullOrEmpty(device[deviceField]?.ToString()) ? null
+            : products.FirstOrDefault(p => p[productField]?.ToString() == device[deviceField].ToString());
+    return Json(new JsonArray(posted["pk"].AsArray().Select(device =>
+    {
+        var byNumber = Match(device, "ModelNumber", "ProductNumber");
+        var byName = byNumber == null ? Match(device, "ModelName", "ProductName") : null;
+        var product = (byNumber ?? byName)?.DeepClone() ?? new JsonObject();
+        product["IdMethod"] = byNumber != null ? "PRODUCT_NUMBER" : byName != null ? "PRODUCT_NAME" : "UNIDENTIFIED";
+        return product;
+    }).ToArray()));
+});
+
+// The software lookup: the software of the product number, and of the OS where one is given.
+app.MapGet("/solutions/software", (HttpRequest request) =>
+    Json(new JsonArray(ReadArray("software.json")
+        .Where(s => s["productNumber"]?.ToString() == request.Query["ProductNumber"]
+            && (string.IsNullOrEmpty(request.Query["os"]) || s["os"]?.ToString() == request.Query["os"]))
+        .Select(s => s["software"].DeepClone()).ToArray())));
 
 // The download site.
 app.MapFallback("{*path}", (HttpRequest request) =>
