@@ -62,7 +62,7 @@ namespace Tests
     [Collection("STANDIN_DATA")]
     public class ServiceTests : IClassFixture<ServiceFixture>
     {
-        private const string Allowed = "https://support.hp.com";
+        private const string Allowed = "https://www.hp.com";
         private readonly ServiceFixture _service;
 
         public ServiceTests(ServiceFixture service)
