@@ -76,9 +76,9 @@ namespace Tests
     public class ScanTests
     {
         private const string Devices = "<devices>" +
-            "<device method='USB' modelName='LaserJet 400' modelNumber='A1' serialNumber='S1' ipAddress='' />" +
-            "<device method='SNMP' modelName='OfficeJet 90' modelNumber='' serialNumber='S2' ipAddress='127.0.0.1' />" +
-            "<device method='WSD' modelName='DeskJet 10' modelNumber='C3' serialNumber='S3' ipAddress='127.0.0.1' /></devices>";
+            "<device method='USB' modelName='Laser 400' modelNumber='A1' serialNumber='S1' ipAddress='' />" +
+            "<device method='SNMP' modelName='Ink 90' modelNumber='' serialNumber='S2' ipAddress='127.0.0.1' />" +
+            "<device method='WSD' modelName='Desk 10' modelNumber='C3' serialNumber='S3' ipAddress='127.0.0.1' /></devices>";
 
         internal static ISoftwareController Create(string route, string query)
         {
@@ -156,7 +156,7 @@ namespace Tests
         {
             var world = World("devices.xml", Devices);
             File.WriteAllText(Path.Combine(world, "products.json"),
-                "[{'ProductNumber':'A1','ProductName':'LaserJet 400','ProductSeriesOid':11},{'ProductNumber':'B2','ProductName':'OfficeJet 90'}]".Replace('\'', '"'));
+                "[{'ProductNumber':'A1','ProductName':'Laser 400','ProductSeriesOid':11},{'ProductNumber':'B2','ProductName':'Ink 90'}]".Replace('\'', '"'));
             using (var web = new WebStandIn(world))
             using (var service = new ServiceDomain(web.HttpUri))
                 foreach (var query in new[] { "", "&IdentifyAsDetected=true" })
@@ -264,15 +264,15 @@ namespace Tests
         public void Identification_ScansOnlyIdentifiableDevicesNotYetIdentified()
         {
             var identification = Create("identification", "?USB=true");
-            var identified = new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S1", ModelNumber = "A1", ModelName = "LaserJet 400" };
+            var identified = new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S1", ModelNumber = "A1", ModelName = "Laser 400" };
             var list = (List<IdentificationResult>)identification.GetType()
                 .GetField("_identifiedDevices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(identification);
             list.Add(new IdentificationResult { DeviceDetection = identified });
 
             Func<DeviceResult, bool> shouldBeScanned = d => (bool)Call(identification, "ShouldBeScanned", d);
-            Assert.False(shouldBeScanned(new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S1", ModelNumber = "A1", ModelName = "LaserJet 400" }));
-            Assert.True(shouldBeScanned(new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S2", ModelNumber = "A1", ModelName = "LaserJet 400" }));
-            Assert.True(shouldBeScanned(new DeviceResult { ModelName = "LaserJet 400" }));
+            Assert.False(shouldBeScanned(new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S1", ModelNumber = "A1", ModelName = "Laser 400" }));
+            Assert.True(shouldBeScanned(new DeviceResult { IpAddress = "127.0.0.1", SerialNumber = "S2", ModelNumber = "A1", ModelName = "Laser 400" }));
+            Assert.True(shouldBeScanned(new DeviceResult { ModelName = "Laser 400" }));
             Assert.False(shouldBeScanned(new DeviceResult { SerialNumber = "S3", IpAddress = "127.0.0.1" }));
         }
 
