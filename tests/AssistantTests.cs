@@ -77,7 +77,9 @@ namespace Tests
             try
             {
                 var doc = new XmlDocument();
-                doc.Load(DataFile);
+                // Shared for writing too, so that reading never stands in the assistant's way.
+                using (var stream = new FileStream(DataFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    doc.Load(stream);
                 foreach (XmlNode file in doc.SelectNodes("/HPDIAData/HPDIAFiles/HPDIAFile"))
                     if (file.SelectSingleNode("DownloadUrl").InnerText == url)
                         return file.SelectSingleNode(field)?.InnerText;

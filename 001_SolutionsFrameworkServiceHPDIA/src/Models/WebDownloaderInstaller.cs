@@ -100,6 +100,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
 
         private const int Tries = 3;
         private volatile bool cancelRequested;
+        private SynchronizationContext caller;
         private HttpWebRequest request;
         private Thread worker;
 
@@ -110,6 +111,9 @@ namespace SolutionsFrameworkService.HPDIA.Models
 
         public void StartDownload()
         {
+            // Events are raised on the thread that starts the download (the UI thread), one at a
+            // time, as the rows' handlers load and save the shared data file.
+            caller = SynchronizationContext.Current;
             cancelRequested = false;
             ErrorText = string.Empty;
             DownloadStart = DateTime.Now;
@@ -220,8 +224,8 @@ namespace SolutionsFrameworkService.HPDIA.Models
                         if (percent != lastPercent)
                         {
                             lastPercent = percent;
-                            if (OnDownloadProgress != null)
-                                OnDownloadProgress(this, new DownloadProgress { BytesReceived = received, ProgressPercentage = percent });
+                            DownloadProgress progress = new DownloadProgress { BytesReceived = received, ProgressPercentage = percent };
+                            Raise(() => { if (OnDownloadProgress != null) OnDownloadProgress(this, progress); });
                         }
                     }
                 }
@@ -347,7 +351,22 @@ namespace SolutionsFrameworkService.HPDIA.Models
 
         private void Raise(CompletedEventHandler handler)
         {
-            if (handler != null) handler(this, EventArgs.Empty);
+            if (handler != null) Raise(() => handler(this, EventArgs.Empty));
+        }
+
+        private void Raise(Action raise)
+        {
+            try
+            {
+                if (caller != null)
+                    caller.Send(_ => raise(), null);
+                else
+                    raise();
+            }
+            catch (Exception ex)
+            {
+                if (DebugLog.isDebug) DebugLog.debugMessage("Exception in a download event: " + ex.Message, DebugLog.IndentType.None);
+            }
         }
 
         public void Dispose()
