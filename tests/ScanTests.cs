@@ -216,7 +216,7 @@ namespace Tests
         public void Identification_GivesTheBareDevicesWithTheErrorWhenTheServiceFails()
         {
             World("devices.xml", Devices);
-            using (var service = new ServiceDomain(new Uri("http://127.0.0.1:" + ServiceFixture.FreePort())))
+            using (var service = new ServiceDomain(new Uri("http://127.0.0.1:" + WebStandIn.FreePort())))
             {
                 var results = service.Scan("identification", "?USB=true&SNMP=true&Lc=en&Cc=us")["Result"];
                 Assert.Equal(new[] { "S1", "S2" }, results.Select(r => (string)r["DeviceDetection"]["SerialNumber"]));
@@ -294,7 +294,7 @@ namespace Tests
         {
             // A web service that answers "no template" only after the scan's one-second timeout.
             var listener = new HttpListener();
-            var url = "http://localhost:" + ServiceFixture.FreePort() + "/";
+            var url = "http://localhost:" + WebStandIn.FreePort() + "/";
             listener.Prefixes.Add(url);
             listener.Start();
             new Thread(() =>

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Web;
 using Microsoft.CSharp;
@@ -26,19 +25,10 @@ namespace Tests
 
         public ServiceFixture()
         {
-            var port = FreePort();
+            var port = WebStandIn.FreePort();
             _server = new SsfWebserver(port);
             _server.Start();
             BaseUrl = "http://localhost:" + port;
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         public void Dispose()
@@ -217,7 +207,7 @@ namespace Tests
                 Assert.DoesNotContain(Path.Combine(plugins, "Plain.dll"), loaded);
                 Assert.DoesNotContain(typeof(IController).Assembly.Location, loaded);
 
-                var port = ServiceFixture.FreePort();
+                var port = WebStandIn.FreePort();
                 var server = new SsfWebserver(port);
                 server.Start();
                 try
