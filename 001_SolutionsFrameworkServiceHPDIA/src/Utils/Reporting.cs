@@ -124,9 +124,10 @@ namespace SolutionsFrameworkService.HPDIA.Utils
           request.Timeout = 10000;
           try
           {
-            // The response is never read or closed, and any error it raises is swallowed so that
+            // The response is closed unread (an open one holds one of the two connections a host
+            // gets, and later reports time out), and any error it raises is swallowed so that
             // reporting cannot disturb the caller.
-            request.GetResponse();
+            request.GetResponse().Close();
           }
           catch
           { }
@@ -205,7 +206,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
           try
           {
             // As with the attempt report, the response is ignored and any failure is swallowed.
-            request.GetResponse();
+            request.GetResponse().Close();
           }
           catch
           { }
