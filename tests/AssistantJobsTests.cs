@@ -12,10 +12,13 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Microsoft.Win32;
+using SolutionsFrameworkService.HPDIA.Models;
 using SolutionsFrameworkService.HPDIA.Utils;
 using SolutionsFrameworkService.HPDIA.ViewModels;
 using SolutionsFrameworkService.HPDIA.Views;
 using Xunit;
+using DL = SolutionsFrameworkService.HPDIA.Models.WebDownloaderInstaller.DownloadStatusType;
+using IS = SolutionsFrameworkService.HPDIA.Models.WebDownloaderInstaller.InstallStatusType;
 
 namespace Tests
 {
@@ -60,11 +63,14 @@ namespace Tests
                 key.SetValue("SessionID", userKey);
             System.IO.File.WriteAllText(world.DataFile, "<HPDIAData><Properties><SessionID>" + userKey + "</SessionID><Language>en</Language>"
                 + properties + "</Properties><HPDIAFiles>" + files + "</HPDIAFiles></HPDIAData>");
-            WebRequest.DefaultWebProxy = web == null ? null : new WebProxy(web.HttpUri, true);
+            // Without a stand-in the reports go to a port where nothing listens.
+            WebRequest.DefaultWebProxy = new WebProxy(web == null ? "http://127.0.0.1:" + WebStandIn.FreePort() : web.HttpUri.ToString(), true);
             Localization.Initialized = false;
             ui.Invoke((Action)(() => Form = new frmMain { IsRestartFromRunOnce = restart }));
             Run(() => Form.Show());
-            AssistantWorld.WaitFor(() => Closed || (Form.Visible && Rows != null && Rows.Count > 0 && !Get<bool>("startupProcessXml")));
+            // Ready once the rows are made and the timer that follows has started collecting
+            // system information.
+            AssistantWorld.WaitFor(() => Closed || Get<Thread>("sysInfoThread") != null);
         }
 
         public bool Closed { get { return Form.IsDisposed; } }
@@ -387,6 +393,173 @@ namespace Tests
                 Assert.Equal("3", world.Status(first, "InstallStatus"));
                 Assert.Equal("Second - second.exe\n", System.IO.File.ReadAllText(Path.Combine(world.Downloads, "installs.log")));
                 Assert.False(world.Assistant.HasExited);
+            }
+        }
+
+        private static string Rows(string states, Func<int, string, string> url)
+        {
+            return string.Concat(states.Split(',').Select((state, i) => MainWindow.File(url(i, state), "F" + i, state == "-" ? "" : "<DownloadStatus>"
+                + state.Split(':')[0] + "</DownloadStatus><InstallStatus>" + (state + ":0").Split(':')[1] + "</InstallStatus>")));
+        }
+
+        [Theory]
+        [InlineData("5,5", true, true)]
+        [InlineData("5,6", true, true)]
+        [InlineData("5,3", true, false)]
+        [InlineData("5,-", true, false)]
+        [InlineData("5", false, false)]
+        public void InstallAllButton_ShownFromTheSecondRow_EnabledWhenAllEndedAndTwoDownloaded(string states, bool shown, bool enabled)
+        {
+            string slow;
+            var listener = Unfinished(out slow);
+            try
+            {
+                using (var world = new AssistantWorld())
+                using (var window = new MainWindow(world, null, Rows(states, (i, state) => state == "-" ? slow : "https://localhost/f" + i + ".exe")))
+                {
+                    Assert.Equal(shown, window.Get<Button>("btnInstallAll").Visible);
+                    Assert.Equal(enabled, window.Get<Button>("btnInstallAll").Enabled);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData(DialogResult.Cancel)]
+        [InlineData(DialogResult.No)]
+        [InlineData(DialogResult.Yes)]
+        public void ExitPrompt_WithADownloadUnfinished_CancelStays_NoHidesToTheTray_YesExits(DialogResult answer)
+        {
+            string slow;
+            var listener = Unfinished(out slow);
+            try
+            {
+                using (var world = new AssistantWorld())
+                using (var window = new MainWindow(world, null, MainWindow.File(slow, "Slow")))
+                {
+                    window.Run(() => window.Form.Close());
+                    var prompt = MainWindow.Dialog<ExitPrompt>();
+                    MainWindow.Answer(prompt, answer);
+                    window.Until(() => !prompt.Visible);
+                    if (answer == DialogResult.Cancel)
+                        Assert.True(window.Form.Visible);
+                    if (answer == DialogResult.No)
+                    {
+                        window.Until(() => !window.Form.Visible);
+                        Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.GetType().Name == "BalloonWindow" && f.Visible);
+                        window.Click("mnuOpen");
+                        window.Until(() => window.Form.Visible);
+                        window.Click("mnuExit");
+                    }
+                    if (answer != DialogResult.Cancel)
+                    {
+                        window.WaitClosed();
+                        Assert.False(System.IO.File.Exists(world.DataFile));
+                        window.Until(() => window.Rows[0].Downloader.DownloadStatus == WebDownloaderInstaller.DownloadStatusType.Cancelled);
+                    }
+                    Assert.Empty(Application.OpenForms.OfType<ExitPrompt>().Where(f => f.Visible));
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void Reports_CarryTheStatusCodes_TheTimeOfTheAttemptsKind_AndErrorsCutTo200()
+        {
+            using (var world = new AssistantWorld())
+            using (var web = Site(world))
+            {
+                WebRequest.DefaultWebProxy = new WebProxy(web.HttpUri, true);
+                var error = new string('e', 250);
+                var cases = new[]
+                {
+                    (DL.Downloaded, IS.NotInstalled, 0, "0", "-1"), (DL.Cancelled, IS.NotInstalled, 1, "1", "-1"),
+                    (DL.Failed, IS.NotInstalled, 0, "2", "-1"), (DL.AlreadyDownloaded, IS.NotInstalled, 0, "3", "-1"),
+                    (DL.FileNotFound, IS.NotInstalled, 0, "-1", "-1"), (DL.Downloaded, IS.Installed, 2, "0", "0"),
+                    (DL.Downloaded, IS.Failed, 3, "0", "-1"), (DL.Downloaded, IS.FileNotFound, 4, "0", "3"),
+                    (DL.Downloaded, IS.Exception, 5, "0", "4"), (DL.Downloaded, IS.InvalidSignature, 2, "0", "5"),
+                    (DL.Downloaded, IS.AppClosing, 2, "0", "6")
+                };
+                foreach (var c in cases)
+                    Reporting.SendIISLog(new WebDownloaderInstaller
+                    {
+                        RemoteFileUrl = "https://localhost/a b.exe", FileTitle = "A", CallingProcess = "host", LaunchPoint = "page",
+                        DownloadStatus = c.Item1, InstallStatus = c.Item2, DownloadTime = 7, InstallTime = 9,
+                        ErrorText = c.Item3 == 1 ? error : "", MainExitCode = c.Item3 == 3 ? "3" : null
+                    }, c.Item3);
+                var sent = Reports(world.Root, "AppUsage").Select(Query).ToArray();
+                Assert.Equal(cases.Length, sent.Length);
+                for (var i = 0; i < cases.Length; i++)
+                {
+                    Assert.Equal(new[] { cases[i].Item4, cases[i].Item5, cases[i].Item3 <= 1 ? "7" : "9" },
+                        new[] { sent[i]["f7"], sent[i]["f8"], sent[i][cases[i].Item3 <= 1 ? "f10" : "f11"] });
+                    Assert.False(sent[i].ContainsKey(cases[i].Item3 <= 1 ? "f11" : "f10"));
+                }
+                Assert.Equal("https://localhost/a b.exe", sent[0]["f4"]);
+                Assert.Equal(200, sent[1]["f14"].Length);
+                Assert.False(sent[0].ContainsKey("f14") || sent[0].ContainsKey("f12"));
+                Assert.Equal("3", sent[6]["f12"]);
+
+                Reporting.SendIISLog(2);
+                Reporting.SendIISLog(3, 2, "a b", error);
+                var sessions = Reports(world.Root, "AppSession").Select(Query).ToArray();
+                Assert.Equal("2", sessions[0]["f7"]);
+                Assert.False(sessions[0].ContainsKey("f10") || sessions[0].ContainsKey("f11") || sessions[0].ContainsKey("f12"));
+                Assert.Equal(new[] { "3", "2", "a b" }, new[] { sessions[1]["f7"], sessions[1]["f10"], sessions[1]["f11"] });
+                Assert.Equal(200, sessions[1]["f12"].Length);
+                WebRequest.DefaultWebProxy = null;
+            }
+        }
+
+        [Fact]
+        public void TrayText_CountsEachRowByItsDownloadAndItsInstall()
+        {
+            string slow;
+            var listener = Unfinished(out slow);
+            try
+            {
+                using (var world = new AssistantWorld())
+                using (var window = new MainWindow(world, null, Rows("5:3,5:4,2,3,4,6,5:1,-", (i, state) => state == "-" ? slow : "https://localhost/f" + i + ".exe")))
+                {
+                    window.Run(() => window.Form.SetNotifyBalloon(1, "counts", ToolTipIcon.Info));
+                    var counts = "1 downloading\r\n4 downloaded\r\n1 installing\r\n1 installed\r\n1 cancelled\r\n2 failed";
+                    window.Until(() => (string)window.Form.ntiSysTray.Tag == counts);
+                    // The tooltip text is set through NotifyIcon's private field "text"; the
+                    // Windows-only "added" flag it reads next is missing here, and the call fails.
+                    Assert.Equal("Download and Install Assistant\r\n" + counts, window.Form.ntiSysTray.Text);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Theory]
+        [InlineData("5:0", "False", true)]
+        [InlineData("1", "False", true)]
+        [InlineData("5:3", "False", false)]
+        [InlineData("5:1", "False", false)]
+        [InlineData("5:1,5:4", "True", true)]
+        [InlineData("5:1,5:4", "False", false)]
+        public void Restart_StaysOnlyWithSomethingToDownloadOrInstall(string states, string installAll, bool stays)
+        {
+            using (var world = new AssistantWorld())
+            using (var window = new MainWindow(world, null, Rows(states, (i, state) => "http://localhost/f" + i + ".exe"), "<InstallAll>" + installAll + "</InstallAll>", true))
+            {
+                if (stays)
+                    window.Until(() => !window.Form.IsRestartFromRunOnce);
+                else
+                    window.WaitClosed();
+                Assert.Equal(stays, !window.Closed);
+                // An install left running is taken as complete.
+                Assert.DoesNotContain(window.Rows, r => r.Downloader.InstallStatus == IS.Installing);
             }
         }
     }
