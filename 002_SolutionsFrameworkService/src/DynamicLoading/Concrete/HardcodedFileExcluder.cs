@@ -23,6 +23,7 @@ namespace SolutionsFrameworkService.DynamicLoading.Concrete
             "Interop.DeviceDetectionCOMLib.dll",
             "HPUnifiedIODotNET.dll",
             "IXVEVO.ActiveCheckLocalMode.ServiceFacade.dll",
+            "HPSupportSolutionsFrameworkService.exe",
             "SolutionsFrameworkService.exe",
             "RestSharp.dll",
             "NewtonSoft.Json.dll",
