@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.IO.Pipes;
@@ -225,6 +226,10 @@ namespace Tests
                 using (var window = new MainWindow(world, web, MainWindow.File(good, "Good") + MainWindow.File(bad, "Bad") + MainWindow.File(readme, "Read me")))
                 {
                     window.Until(() => new[] { good, bad, readme }.All(u => world.Status(u) == "5"));
+                    // Each row's button is in view, at least where a click lands.
+                    var downloads = window.Get<FlowLayoutPanel>("flpDownloads");
+                    Assert.All(window.Rows, r => Assert.True(downloads.ClientRectangle.Contains(downloads.PointToClient(r.ActionButton.PointToScreen(
+                        new Point(r.ActionButton.Width / 2, r.ActionButton.Height / 2))))));
                     Assert.True(window.Get<Button>("btnInstallAll").Enabled);
                     window.Run(() => window.Row(good).ActionButton.PerformClick());
                     window.Until(() => world.Status(good, "InstallStatus") == "1");

@@ -1797,7 +1797,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
             this.tblDownload.Margin = new Padding(0, 0, 15, 0);
             this.tblDownload.Name = "tblDownload";
             this.tblDownload.RowCount = 2;
-            this.tblDownload.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            this.tblDownload.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             this.tblDownload.RowStyles.Add(new RowStyle(SizeType.Absolute, 32F));
             this.tblDownload.Size = new Size(556, 54);
             this.tblDownload.TabIndex = 19;
