@@ -290,6 +290,56 @@ namespace Tests
         }
 
         [Fact]
+        public void MelvizaClient_KeepsTheResultOfEachInstance_AndCancelsTheLookupThatOutlastsTheTimeout()
+        {
+            // A web service that answers "no template" only after the scan's one-second timeout.
+            var listener = new HttpListener();
+            var url = "http://localhost:" + WebStandIn.FreePort() + "/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    new Thread(() =>
+                    {
+                        Thread.Sleep(3000);
+                        using (var writer = new StreamWriter(context.Response.OutputStream))
+                            writer.Write("null");
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                using (var service = new ServiceDomain(new Uri(url)))
+                {
+                    Func<IEnumerable<string>, Dictionary<string, string>> statuses = instances =>
+                    {
+                        var scan = service.Scan("melvizaclient", "?Services=SFS&Timeout=1&ProductInstances=" + string.Join(",", instances.Select(HttpUtility.UrlEncode)));
+                        Assert.Equal(100, (int)scan["Progress"]);
+                        return scan["Result"].ToDictionary(r => (string)r["JsonResult"]["ProductInstance"], r => (string)r["Status"]);
+                    };
+                    var run = Guid.NewGuid().ToString("N");
+                    // Instances without a scheme end at once with an error; 65, one more than a wait takes.
+                    var invalid = Enumerable.Range(0, 65).Select(i => "nowhere" + i + "/?productnumber=" + run).ToList();
+                    var all = statuses(invalid);
+                    Assert.Equal(invalid.OrderBy(i => i), all.Keys.OrderBy(i => i));
+                    Assert.All(all.Values, status => Assert.Equal("Error", status));
+
+                    var slow = "http://h/?productnumber=" + run + "&productline=sp";
+                    var timed = statuses(new[] { invalid[0], slow });
+                    Assert.Equal("Error", timed[invalid[0]]);
+                    Assert.Equal("Timeout", timed[slow]);
+                }
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
         public void MelvizaClient_ReportsATimeoutWhenTheLookupOutlastsIt()
         {
             // A web service that answers "no template" only after the scan's one-second timeout.

@@ -105,79 +105,87 @@ namespace SolutionsFrameworkService
             if (!_listener.IsListening)
                 return;
 
-            var context = _listener.EndGetContext(result);
-
-            var request = context.Request;
-            var response = context.Response;
-
-            // A JSONP request cannot send Origin, so when a callback is present the Referer header
-            // is checked instead.
-            var jsonpCallback = request.QueryString.Get(CallbackKey);
-
-            string uri;
-            if (jsonpCallback != null)
+            try
             {
-                request.QueryString.Remove(CallbackKey);
-                // When callback is repeated, QueryString joins the values with commas. Only the
-                // first value is kept; for example "cb,cb" becomes "cb".
-                jsonpCallback = jsonpCallback.Split(new[] { ',' })[0]; // just in case we get bogus data
-                uri = request.Headers["Referer"];
-            }
-            else
-            {
-                uri = request.Headers["Origin"];
-            }
+                var context = _listener.EndGetContext(result);
 
-            WrappedResult wrappedOutput;
+                var request = context.Request;
+                var response = context.Response;
 
-            // A missing or relative header fails this check and is rejected as malformed with
-            // status 403.
-            if (Uri.IsWellFormedUriString(uri, UriKind.Absolute))
-            {
-                var uriHostName = new Uri(uri).GetComponents(UriComponents.Host, UriFormat.Unescaped);
-                // The host must be the exact domain or end in "." plus the domain. Without the
-                // leading dot, a host such as "evilhp.com" would also match.
-                if (!uriHostName.Equals("hp.com", StringComparison.OrdinalIgnoreCase)
-                    && !uriHostName.EndsWith(".hp.com", StringComparison.OrdinalIgnoreCase))
+                // A JSONP request cannot send Origin, so when a callback is present the Referer header
+                // is checked instead.
+                var jsonpCallback = request.QueryString.Get(CallbackKey);
+
+                string uri;
+                if (jsonpCallback != null)
+                {
+                    request.QueryString.Remove(CallbackKey);
+                    // When callback is repeated, QueryString joins the values with commas. Only the
+                    // first value is kept; for example "cb,cb" becomes "cb".
+                    jsonpCallback = jsonpCallback.Split(new[] { ',' })[0]; // just in case we get bogus data
+                    uri = request.Headers["Referer"];
+                }
+                else
+                {
+                    uri = request.Headers["Origin"];
+                }
+
+                WrappedResult wrappedOutput;
+
+                // A missing or relative header fails this check and is rejected as malformed with
+                // status 403.
+                if (Uri.IsWellFormedUriString(uri, UriKind.Absolute))
+                {
+                    var uriHostName = new Uri(uri).GetComponents(UriComponents.Host, UriFormat.Unescaped);
+                    // The host must be the exact domain or end in "." plus the domain. Without the
+                    // leading dot, a host such as "evilhp.com" would also match.
+                    if (!uriHostName.Equals("hp.com", StringComparison.OrdinalIgnoreCase)
+                        && !uriHostName.EndsWith(".hp.com", StringComparison.OrdinalIgnoreCase))
+                    {
+                        response.StatusCode = (int)HttpStatusCode.Forbidden;
+                        var responseMessage = string.Format("Invalid origin or referer '{0}'", uri);
+                        Logger.Warn(responseMessage);
+                        wrappedOutput = new WrappedResult
+                        {
+                            Progress = -1,
+                            Code = (HttpStatusCode)response.StatusCode,
+                            Message = ErrorCodes.OriginNotHp,
+                            ResultDate = DateTime.UtcNow,
+                            Status = Status.Error,
+                            Result = responseMessage
+                        };
+                    }
+                    else
+                    {
+                        wrappedOutput = ProcessWrappedOutput(request, response);
+                        // Echoes the checked origin back so the browser accepts the cross-origin
+                        // response.
+                        response.AddHeader("Access-Control-Allow-Origin", uri);
+                    }
+                }
+                else
                 {
                     response.StatusCode = (int)HttpStatusCode.Forbidden;
-                    var responseMessage = string.Format("Invalid origin or referer '{0}'", uri);
+                    var responseMessage = string.Format("Malformed origin '{0}'", uri);
                     Logger.Warn(responseMessage);
                     wrappedOutput = new WrappedResult
                     {
                         Progress = -1,
                         Code = (HttpStatusCode)response.StatusCode,
-                        Message = ErrorCodes.OriginNotHp,
+                        Message = ErrorCodes.MalformedOrigin,
                         ResultDate = DateTime.UtcNow,
                         Status = Status.Error,
                         Result = responseMessage
                     };
                 }
-                else
-                {
-                    wrappedOutput = ProcessWrappedOutput(request, response);
-                    // Echoes the checked origin back so the browser accepts the cross-origin
-                    // response.
-                    response.AddHeader("Access-Control-Allow-Origin", uri);
-                }
-            }
-            else
-            {
-                response.StatusCode = (int)HttpStatusCode.Forbidden;
-                var responseMessage = string.Format("Malformed origin '{0}'", uri);
-                Logger.Warn(responseMessage);
-                wrappedOutput = new WrappedResult
-                {
-                    Progress = -1,
-                    Code = (HttpStatusCode)response.StatusCode,
-                    Message = ErrorCodes.MalformedOrigin,
-                    ResultDate = DateTime.UtcNow,
-                    Status = Status.Error,
-                    Result = responseMessage
-                };
-            }
 
-            WriteResponse(wrappedOutput, jsonpCallback, response);
+                WriteResponse(wrappedOutput, jsonpCallback, response);
+            }
+            catch (Exception ex)
+            {
+                // A request that fails here is dropped; the listener goes on to the next one.
+                Logger.Error("Error handling request.", ex);
+            }
 
             // Only one context is requested at a time. The next one is requested after this
             // response is written, so requests are handled one after another.
@@ -233,8 +241,10 @@ namespace SolutionsFrameworkService
             }
             catch (Exception ex)
             {
-                // Write failures are only logged. The listener loop in the caller continues.
+                // Write failures are logged and the connection is closed. The listener loop in the
+                // caller continues.
                 Logger.Error("Error generating and sending response.", ex);
+                response.Abort();
             }
         }
 

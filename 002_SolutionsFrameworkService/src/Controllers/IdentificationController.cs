@@ -83,9 +83,17 @@ namespace SolutionsFrameworkService.Controllers
             {
                 progressPercent = 98;
             }
-            // This call sits outside the try, so a conversion failure here escapes the progress
-            // handler.
-            var deviceResults = DeviceDetectionUtility.GetDevicesFromCom(results);
+            List<DeviceResult> deviceResults;
+            try
+            {
+                deviceResults = DeviceDetectionUtility.GetDevicesFromCom(results);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Error in Identification progress. Failed to get Devices from COM.", e);
+                SetResults(progressPercent, DateTime.UtcNow, new Exception(ErrorCodes.DeviceDetectionError, e));
+                return;
+            }
 
             if (Param.IdentifyAsDetected)
             {

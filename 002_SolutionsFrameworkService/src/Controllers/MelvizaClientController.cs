@@ -18,6 +18,7 @@ namespace SolutionsFrameworkService.Controllers
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(MelvizaClientController));
         private FenreLia _controller;
+        private readonly List<MelvizaResult> _completedResults = new List<MelvizaResult>();
 
         private readonly string _fenreLiaEnvironmentUri = ConfigurationManager.AppSettings["FenreLiaEnvironmentUri"];
         private readonly string _harvesterTemplateServiceBaseUri = ConfigurationManager.AppSettings["HarvesterTemplateServiceBaseUri"];
@@ -70,8 +71,8 @@ namespace SolutionsFrameworkService.Controllers
                 .Select(productInstance => 
                 _controller.FindSolutionDocumentsAysnc(HttpUtility.UrlDecode(productInstance.ToString()))).ToList();
 
-            // WaitAny returns the lowest signalled index, and a signalled handle stays in the
-            // list, so the same handle can be counted again in a later loop.
+            // WaitAny returns the lowest signalled index; that handle is then taken out of the list,
+            // so each lookup is counted once.
             var asyncResultsList = tasks.Select(asyncResult => asyncResult.AsyncWaitHandle).ToList();
 
             var asyncResultCount = asyncResultsList.Count;
@@ -79,11 +80,11 @@ namespace SolutionsFrameworkService.Controllers
 
             do
             {
-                // WaitAny accepts at most 64 handles; more product instances than that make this
-                // call throw.
-                signaledHandle = WaitHandle.WaitAny(asyncResultsList.ToArray(), Param.Timeout * 1000, false);
+                // WaitAny accepts at most 64 handles, so it waits on the first 64 still running.
+                signaledHandle = WaitHandle.WaitAny(asyncResultsList.Take(64).ToArray(), Param.Timeout * 1000, false);
                 if (signaledHandle != WaitHandle.WaitTimeout)
                 {
+                    asyncResultsList.RemoveAt(signaledHandle);
                     asyncResultCount--;
                 }
             } while (asyncResultCount > 0 && signaledHandle != WaitHandle.WaitTimeout);
@@ -103,8 +104,8 @@ namespace SolutionsFrameworkService.Controllers
         }
 
         /// <summary>
-        /// Each completed instance overwrites the single cache entry with progress 100, so pollers
-        /// see only the latest instance's result.
+        /// Each completed instance is kept; progress reaches 100 once every instance has completed,
+        /// with the one result, or with the list of them when there are several instances.
         /// </summary>
         private void ControllerOnFindSolutionDocumentsCompleted(object sender, FindSolutionsCompletedEventArgs e)
         {
@@ -134,8 +135,12 @@ namespace SolutionsFrameworkService.Controllers
 
                 var melvizaResult = new MelvizaResult { JsonResult = result, Status = status.ToString(), EventDetails =  result.EventDetails ?? string.Empty};
 
-
-                SetResults(100, DateTime.UtcNow, melvizaResult);
+                lock (_completedResults)
+                {
+                    _completedResults.Add(melvizaResult);
+                    SetResults(_completedResults.Count < Param.ProductInstances.Length ? 98 : 100, DateTime.UtcNow,
+                        Param.ProductInstances.Length == 1 ? (object)melvizaResult : _completedResults.ToList());
+                }
             }
             catch (Exception exception)
             {

@@ -32,7 +32,8 @@ namespace SolutionsFrameworkService.DynamicLoading.Concrete
 
                 Logger.DebugFormat("Executed and Loaded Assemblies have equal CertHashes: {0}", assemblyCert.GetPublicKey().SequenceEqual(ExecutingAssemblyCertificate.GetPublicKey()));
                 Logger.DebugFormat("Executed and Loaded Assemblies have equal public keys: {0}", assemblyCert.GetCertHash().SequenceEqual(ExecutingAssemblyCertificate.GetCertHash()));
-                if (assemblyCert.GetPublicKey().SequenceEqual(ExecutingAssemblyCertificate.GetPublicKey()) && assemblyCert.GetCertHash().SequenceEqual(ExecutingAssemblyCertificate.GetCertHash()))
+                if (assemblyCert.GetPublicKey().SequenceEqual(ExecutingAssemblyCertificate.GetPublicKey()) && assemblyCert.GetCertHash().SequenceEqual(ExecutingAssemblyCertificate.GetCertHash())
+                    && IsSignatureValid(assembly.Location))
                 {
                     Logger.InfoFormat("Executing assembly {0} and loaded assembly {1} have compatible certificates.", Assembly.GetExecutingAssembly().Location, assembly.Location);
                     return true;

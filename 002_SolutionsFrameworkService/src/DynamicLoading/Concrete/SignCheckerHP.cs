@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using log4net;
 
@@ -29,6 +30,58 @@ namespace SolutionsFrameworkService.DynamicLoading.Concrete
                 IsCurrentExecutingAssemblySigned = false;
                 Logger.Warn(string.Format("Executing assembly {0}, is not signed.", Path.GetFileName(executingAssemblyFile)), exception);
             }
+        }
+
+        /// <summary>
+        /// Verifies the file's Authenticode signature against its contents; the certificate alone
+        /// can be copied onto an altered file.
+        /// </summary>
+        protected static bool IsSignatureValid(string file)
+        {
+            var fileInfo = new WinTrustFileInfo { Size = Marshal.SizeOf(typeof(WinTrustFileInfo)), FilePath = file };
+            var fileInfoPointer = Marshal.AllocHGlobal(fileInfo.Size);
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, fileInfoPointer, false);
+                var data = new WinTrustData { Size = Marshal.SizeOf(typeof(WinTrustData)), UIChoice = 2 /* none */, UnionChoice = 1 /* file */, FileInfo = fileInfoPointer };
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(fileInfoPointer);
+            }
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int Size;
+            public string FilePath;
+            public IntPtr File;
+            public IntPtr KnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int Size;
+            public IntPtr PolicyCallbackData;
+            public IntPtr SipClientData;
+            public int UIChoice;
+            public int RevocationChecks;
+            public int UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData;
+            public IntPtr UrlReference;
+            public int ProvFlags;
+            public int UIContext;
+            public IntPtr SignatureSettings;
         }
     }
 }
