@@ -57,8 +57,12 @@ namespace Tests
             Write("offers.json", new object[]
             {
                 new { match = new { pen = "CZ101", cc = "US", client = "MELVIZA" }, offer = new CQSResult { offerIdField = 7, nameField = "Black ink" } },
-                new { match = new { pen = "CZ999" }, offer = new CQSResult { offerIdField = 8, nameField = "Other ink" } }
+                new { match = new { pen = "CZ999" }, offer = new CQSResult { offerIdField = 8, nameField = "Other ink" } },
+                new { match = new { pen = "CZ 1&2" }, offer = new CQSResult { offerIdField = 9, nameField = "Twin ink" } }
             });
+            // A documents service under /null that answers a JSON null.
+            Directory.CreateDirectory(Path.Combine(Folder, "downloads", "null", "solutions"));
+            File.WriteAllText(Path.Combine(Folder, "downloads", "null", "solutions", "documentList"), "null");
             Write("supplies.json", new[]
             {
                 new { id = "CZ101", color = "Black", result = "Genuine", description = "Original black" },
@@ -244,6 +248,24 @@ namespace Tests
                 Assert.EndsWith("ProductConfigDyn.xml", entry.Name);
                 Assert.Contains("<SerialNumber>SN1</SerialNumber>", new StreamReader(file.GetInputStream(entry)).ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void CqsBuilder_EscapesTheParsedValues_AndSendsEachGroupOncePerEnumeration()
+        {
+            var builder = new CQSBuilder { EnvironmentUri = _world.StandIn.HttpUri, ProductInstance = new ProductInstance(_world.Instance) };
+            var offers = builder.Build(new ParseData<string>("pen", "CZ 1&2"));
+
+            offers.ToList();
+            Assert.Equal("Twin ink", offers.Cast<IEnumerable<CQSResult>>().Single().Single().nameField);
+        }
+
+        [Fact]
+        public void SfsBuilder_FindsNoDocumentsWhenTheServiceAnswersNull()
+        {
+            var builder = new SfsBuilder { EnvironmentUri = new Uri(_world.StandIn.HttpUri, "null"), ProductInstance = new ProductInstance(_world.Instance) };
+
+            Assert.Empty(builder.Build(new ParseData<string>("alertCode", "65536")));
         }
 
         private sealed class Run

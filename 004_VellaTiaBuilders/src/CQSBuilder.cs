@@ -24,11 +24,12 @@ namespace VellaTia.Builders
         #region Build
         /// <summary>
         /// This is an iterator, so nothing is sent until the result is enumerated. Each enumeration
-        /// appends to kvPairs again.
+        /// builds kvPairs anew.
         /// </summary>
         public IEnumerable<Object> Build(ParseData<string> parseData)
         {
             var cqsService = new CQSClient(EnvironmentUri);
+            kvPairs.Clear();
 
             foreach (var pairs in parseData.Values)
             {
@@ -51,8 +52,8 @@ namespace VellaTia.Builders
         {
             var returnValue = new StringBuilder();
             // Joins pairs as "k1=v1&k2=v2". There is no leading "&", and an empty list gives "".
-            // Values are used as they are.
-            pairs.ForEach(pair => returnValue.AppendFormat("{0}{1}={2}", returnValue.Length == 0 ? string.Empty : "&", pair.Key, pair.Value));
+            // Values are escaped for the query.
+            pairs.ForEach(pair => returnValue.AppendFormat("{0}{1}={2}", returnValue.Length == 0 ? string.Empty : "&", pair.Key, Uri.EscapeDataString(pair.Value)));
             return returnValue.ToString();
         }
 

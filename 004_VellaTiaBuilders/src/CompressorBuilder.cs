@@ -27,28 +27,25 @@ namespace VellaTia.Builders
 
         public ProductInstance ProductInstance { get; set; }
 
-        private ParseData<string> _parseData;
-
         public string Name { get { return "Compressor"; } }
         #endregion
 
         #region Build/Work
 
         /// <summary>
-        /// Returns an empty list at once; the work runs on a new thread. The data is stored in a
-        /// field first because the thread reads it from there.
+        /// Returns an empty list at once; the work runs on a new thread, which is handed the data
+        /// as it starts.
         /// </summary>
         public IEnumerable<Object> Build(ParseData<string> parseData)
         {
-            _parseData = parseData;
             Thread newThread = new Thread(BuildWork);
-            newThread.Start();
+            newThread.Start(parseData);
             return new List<Object>();
         }
 
-        private void BuildWork()
+        private void BuildWork(object parseData)
         {
-            ParseData<string> parsedData = _parseData;
+            ParseData<string> parsedData = (ParseData<string>)parseData;
 
             // Gives "<temp>\<guid>\ledmfiles". The GUID folder makes each run unique, and it is
             // the parent that the finally block deletes.
@@ -71,7 +68,13 @@ namespace VellaTia.Builders
             }
             catch (Exception ex)
             {
+                // An incomplete set of files is neither zipped nor uploaded.
                 Logger.Error(ex);
+                if (directory != null && directory.Parent != null)
+                {
+                    directory.Parent.Delete(true);
+                }
+                return;
             }
 
             var fastZip = new FastZip();

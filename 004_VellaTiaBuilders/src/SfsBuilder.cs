@@ -78,7 +78,7 @@ namespace VellaTia.Builders
         private string BuildQueryString(List<KeyValuePair<string, string>> pairs)
         {
             var returnValue = new StringBuilder();
-            pairs.ForEach(pair => returnValue.AppendFormat("{0}{1}={2}", returnValue.Length == 0 ? string.Empty : "&", pair.Key, pair.Value));
+            pairs.ForEach(pair => returnValue.AppendFormat("{0}{1}={2}", returnValue.Length == 0 ? string.Empty : "&", pair.Key, Uri.EscapeDataString(pair.Value)));
             return returnValue.ToString();
         }
         #endregion

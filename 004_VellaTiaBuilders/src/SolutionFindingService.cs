@@ -61,9 +61,9 @@ namespace VellaTia.Builders
             try
             {
                 var reponse = GetReponse(issueSignature);
-                // A JSON "null" body deserializes to null, not to an empty array.
+                // A JSON "null" or empty body deserializes to null, which gives an empty array too.
                 var result = JsonConvert.DeserializeObject<SolutionDocument[]>(reponse);
-                return result;
+                return result ?? new SolutionDocument[0];
             }
             catch (Exception)
             {
