@@ -15,7 +15,7 @@ namespace Tests
 {
     /// <summary>
     /// A world for the web stand-in and a product folder: product line XX has the four builders,
-    /// YY only sfs with a record count of 1.
+    /// YY only sfs with a record count of 1, ZZ a service without a builder before sfs.
     /// </summary>
     public sealed class SolutionsWorld : IDisposable
     {
@@ -47,6 +47,11 @@ namespace Tests
                 ProductLine = "YY",
                 RecordCount = 1,
                 Builders = { Builder("sfs", "/DevMgmt/ProductStatusDyn.xml", "alertCode", "//Code") }
+            });
+            Write("templates/ZZ.json", new HarvesterTemplate
+            {
+                ProductLine = "ZZ",
+                Builders = { Builder("Extra", "/DevMgmt/ProductStatusDyn.xml", "alertCode", "//Code"), Builder("sfs", "/DevMgmt/ProductStatusDyn.xml", "alertCode", "//Code") }
             });
             Write("documents.json", new[]
             {
@@ -248,6 +253,14 @@ namespace Tests
                 Assert.EndsWith("ProductConfigDyn.xml", entry.Name);
                 Assert.Contains("<SerialNumber>SN1</SerialNumber>", new StreamReader(file.GetInputStream(entry)).ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void ServiceWithoutABuilder_IsSkipped_AndTheOthersRun()
+        {
+            var found = _world.Controller("sfs", "Extra").FindSolutionDocuments(_world.Instance.Replace("XX", "ZZ"));
+
+            Assert.Equal(new[] { "Sfs" }, found.Keys);
         }
 
         [Fact]

@@ -249,16 +249,16 @@ namespace VellaTia.Controller
         public void CancelFindSolutionDocumentsAsync(object taskId)
         {
             // An id that is unknown, already finished or already cancelled is ignored.
-            var asyncOp = this._userStateToAsyncOp[taskId] as AsyncOperation;
-            if (asyncOp == null)
-            {
-                return;
-            }
-
-            // Removing the entry is the whole cancellation. The worker sees the missing key at its
-            // next check and stops.
             lock (this._userStateToAsyncOp.SyncRoot)
             {
+                var asyncOp = this._userStateToAsyncOp[taskId] as AsyncOperation;
+                if (asyncOp == null)
+                {
+                    return;
+                }
+
+                // Removing the entry is the whole cancellation. The worker sees the missing key at
+                // its next check and stops.
                 this._userStateToAsyncOp.Remove(taskId);
             }
         }
@@ -363,7 +363,8 @@ namespace VellaTia.Controller
         {
             // ListDictionary returns null for a missing key, so a task is treated as cancelled
             // once its entry has been removed.
-            return _userStateToAsyncOp[taskId] == null;
+            lock (_userStateToAsyncOp.SyncRoot)
+                return _userStateToAsyncOp[taskId] == null;
         }
         #endregion
 
@@ -536,7 +537,8 @@ namespace VellaTia.Controller
                         var matchString = "";
                         if (!string.IsNullOrEmpty(matches.Name))
                             matchString = string.Format("\t\t{0}: {1}\r\n", matches.Name, matches.MatchExpression);
-                        matchString = matches.Matches.Aggregate(matchString, (current, childMatch) => current + recurseMatches(childMatch));
+                        if (matches.Matches != null)
+                            matchString = matches.Matches.Aggregate(matchString, (current, childMatch) => current + recurseMatches(childMatch));
 
                         return matchString;
                     };
@@ -621,6 +623,12 @@ namespace VellaTia.Controller
                     // One builder instance is configured per template builder entry, with the
                     // environment, the product instance and the record limit from the template.
                     var builder = BuilderFactory.Find(tempBuilderId.Key.Service);
+                    // A service with no registered builder is logged and skipped; the others still run.
+                    if (builder == null)
+                    {
+                        Logger.ErrorFormat("Cannot find builder with name {0}.", tempBuilderId.Key.Service);
+                        continue;
+                    }
 
                     builder.EnvironmentUri = EnvironmentUri;
                     builder.ProductInstance = prodInst;
@@ -719,7 +727,7 @@ namespace VellaTia.Controller
                         harvester = HarvesterFactory.Find(complex.Key);
                         if (harvester == null)
                         {
-                            Logger.ErrorFormat("Cannot find harvester with name {0}.", builder.Service);
+                            Logger.ErrorFormat("Cannot find harvester with name {0}.", complex.Key);
                             continue;
                         }
                     }
