@@ -102,6 +102,8 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             // Text is centred from its measured size; text wider than the button spills past both
             // edges and is cut off.
             g.DrawString(this.Text, this.Font, textBrush, this.Width/2 - textSize.Width/2, this.Height/2 - textSize.Height/2);
+            brush.Dispose();
+            textBrush.Dispose();
             
         }
         void HPButton_MouseEnter(object sender, EventArgs e)

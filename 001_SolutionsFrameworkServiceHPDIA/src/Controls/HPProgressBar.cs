@@ -21,6 +21,7 @@ namespace SolutionsFrameworkService.HPDIA.Controls
         /// </summary>
         protected override void OnResize(EventArgs e)
         {
+            base.OnResize(e);
             Invalidate();
         }
     
@@ -111,12 +112,13 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             SolidBrush brush = new SolidBrush(BarColor);
 
-            // Fraction of the range filled; with min 20, max 70 and val 45 it is 0.5.
-            float percent = (float)(val - min) / (float)(max - min);
+            // Fraction of the range filled; with min 20, max 70 and val 45 it is 0.5. An empty
+            // range (min equal to max) fills nothing.
+            float percent = max == min ? 0 : (float)(val - min) / (float)(max - min);
             Rectangle rect = this.ClientRectangle;
             rect.Width = (int)(rect.Width * percent);
             if (ProgressBarRenderer.IsSupported)
-                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, this.ClientRectangle);
             else
                 g.DrawRectangle(System.Drawing.Pens.Gray, 0, 0, this.Width, this.Height);
 
@@ -129,9 +131,8 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
            
             RectangleF rect1 = this.ClientRectangle;
-            // The label's split point is worked out as Value / Maximum, without Minimum, unlike
-            // the fill fraction above.
-            rect1.Width = Convert.ToSingle(rect1.Width * this.Value / this.Maximum);
+            // The label's split point is the fill edge, from the same fraction as the fill above.
+            rect1.Width = Convert.ToSingle(rect1.Width * percent);
             Region darkRegion = new Region(rect1);
             
             Region lightRegion = new Region(this.ClientRectangle);
@@ -142,11 +143,10 @@ namespace SolutionsFrameworkService.HPDIA.Controls
             g.Clip = darkRegion;
             g.DrawString(drawString, hpFont, Brushes.White, this.Width / 2, 4);
             g.Clip = lightRegion;
-            g.DrawString(drawString, hpFont, new SolidBrush(BarColor), this.Width / 2, 4);
+            g.DrawString(drawString, hpFont, brush, this.Width / 2, 4);
             darkRegion.Dispose();
             lightRegion.Dispose();
             brush.Dispose();
-            g.Dispose();
         }
     }
 }

@@ -24,7 +24,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
 
       try
       {
-        ManagementObjectCollection nameCollection = WmiCall("cimv2", "Select * from Win32_OperatingSystem");
+        using (ManagementObjectCollection nameCollection = WmiCall("cimv2", "Select * from Win32_OperatingSystem"))
         foreach(ManagementObject mo in nameCollection)
         {
           OSVersion = new Version(Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor,
@@ -42,7 +42,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       //MANUFACTURER
       try
       {
-        ManagementObjectCollection computerSystem = WmiCall("cimv2", "Select * from Win32_ComputerSystem");
+        using (ManagementObjectCollection computerSystem = WmiCall("cimv2", "Select * from Win32_ComputerSystem"))
         foreach(ManagementObject mo in computerSystem)
         {
           // Lower-cased so every match below is case-insensitive.
@@ -65,7 +65,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       //PRODUCT NUMBER
       try
       {
-        ManagementObjectCollection MotherboardConfig = WmiCall("wmi", "Select * from MS_SystemInformation");
+        using (ManagementObjectCollection MotherboardConfig = WmiCall("wmi", "Select * from MS_SystemInformation"))
         foreach(ManagementObject mo in MotherboardConfig)
         {
           ProductNumber = mo["SystemSKU"].ToString();
@@ -93,7 +93,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       //SERIAL
       try
       {
-        ManagementObjectCollection serialInfo = WmiCall("cimv2", "Select * from Win32_BIOS");
+        using (ManagementObjectCollection serialInfo = WmiCall("cimv2", "Select * from Win32_BIOS"))
         foreach(ManagementObject mo in serialInfo)
         {
           // Each instance overwrites the last, so the last BIOS instance wins.
@@ -111,7 +111,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       //UUID
       try
       {
-        ManagementObjectCollection uuidCollection = WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct");
+        using (ManagementObjectCollection uuidCollection = WmiCall("cimv2", "Select * from Win32_ComputerSystemProduct"))
         foreach(ManagementObject mo in uuidCollection)
         {
           // A null property throws here and is caught below, leaving UUID empty.
@@ -138,11 +138,10 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       // Each call builds a new scope on the local machine, e.g. "wmi" gives \\localhost\root\wmi.
       ManagementScope scope = new ManagementScope(@"\\localhost\root\" + nSpace);
       ObjectQuery objQuery = new ObjectQuery(query);
-      ManagementObjectSearcher objSearcher = new ManagementObjectSearcher(scope, objQuery);
       // Each step above is wrapped in its own try, so a failure in one leaves the others working
-      // and leaves that field at its default.
-      ManagementObjectCollection objCollection = objSearcher.Get();
-      return objCollection;
+      // and leaves that field at its default. The callers dispose the collection.
+      using (ManagementObjectSearcher objSearcher = new ManagementObjectSearcher(scope, objQuery))
+        return objSearcher.Get();
     }
   }
 }

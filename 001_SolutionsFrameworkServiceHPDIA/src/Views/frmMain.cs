@@ -239,8 +239,8 @@ namespace SolutionsFrameworkService.HPDIA.Views
                                 // A RunOnce entry under the current user starts the app again with
                                 // /Restart at the next logon, so an interrupted session can
                                 // resume. ExitRoutine removes it on a normal user exit.
-                                RegistryKey rk = Registry.CurrentUser.CreateSubKey(runOnceKey);
-                                rk.SetValue(Application.ProductName, "\"" + Application.ExecutablePath + "\" /Restart");
+                                using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(runOnceKey))
+                                    rk.SetValue(Application.ProductName, "\"" + Application.ExecutablePath + "\" /Restart");
                             }
                             catch (Exception exc)
                             {
@@ -1215,8 +1215,8 @@ namespace SolutionsFrameworkService.HPDIA.Views
                     try
                     {
                         // remove autorun in case we end up canceling...
-                        RegistryKey rk = Registry.CurrentUser.OpenSubKey(runOnceKey, true);
-                        rk.DeleteValue(Application.ProductName, false);
+                        using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(runOnceKey, true))
+                            rk.DeleteValue(Application.ProductName, false);
                     }
                     catch { }
 
