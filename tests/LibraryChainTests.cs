@@ -128,6 +128,19 @@ namespace Tests
         }
 
         [Fact]
+        public void CustomHarvester_SkipsAMissingFile_AndReadsPathsWithSpaces()
+        {
+            var folder = Path.Combine(TestWorld.Create(), "log files");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "b.log"), "B");
+            var paths = new[] { "a.log", "b.log" }.Select(name => new Uri(Path.Combine(folder, name)).AbsoluteUri);
+
+            var files = new CustomHarvester(paths).HarvestFiles("http://h/", null).ToList();
+
+            Assert.Equal("B", files.Single().Text);
+        }
+
+        [Fact]
         public void OtherHarvesters_YieldTheirFiles()
         {
             Assert.Equal("NW", new ConnectivityHarvester().HarvestFiles("https://h/", null).Single().Text);

@@ -40,31 +40,30 @@ namespace VellaTia.Harvesters
         {
             if (templateFiles != null && templateFiles.Any())
             {
-                // Merges the path list into itself, so Files only loses duplicates; template
-                // contents are never added.
-                CombineFiles(Files);
+                // Adds the templates' file names to the path list.
+                CombineFiles(templateFiles.Select(templateFile => templateFile.FileName));
             }
 
             // Files must be absolute URI strings; a relative path makes new Uri throw out of the
             // enumeration.
             foreach (var file in Files)
             {
-                // A null entry, a missing file or a denied read ends the whole harvest, so later
-                // paths in the list are skipped.
+                // A null entry or a denied read ends the whole harvest, so later paths in the list
+                // are skipped; a missing file is skipped alone.
                 if (file == null) yield break;
                 var fileUri = new Uri(file);
-                var fileInfo = new FileInfo(fileUri.AbsolutePath);
+                var fileInfo = new FileInfo(fileUri.LocalPath);
                 string text;
 
-                if (!fileInfo.Exists) yield break;
+                if (!fileInfo.Exists) continue;
 
                 try
                 {
-                    text = File.ReadAllText(fileUri.AbsolutePath);
+                    text = File.ReadAllText(fileUri.LocalPath);
                 }
                 catch (UnauthorizedAccessException ex)
                 {
-                    Logger.Warn(string.Format("Unable to access file {0}.", fileUri.AbsolutePath), ex);
+                    Logger.Warn(string.Format("Unable to access file {0}.", fileUri.LocalPath), ex);
                     yield break;
                 }
                 yield return new HarvestedFile { Filename = fileInfo.Name, Text = text };

@@ -75,7 +75,10 @@ namespace VellaTia.Harvesters
                     //Some printers don't have one or the other of the above keys.
                     // Just ignore this exception and move on.
                 }
+                if (tmpPrinterKey != null)
+                    tmpPrinterKey.Close();
             }
+            printers.Close();
 
             if (printerKey == null)
                 yield break;
@@ -86,6 +89,7 @@ namespace VellaTia.Harvesters
             {
                 //Get Driver name for printer
                 driverName = printerKey.OpenSubKey("DsSpooler").GetValue("driverName").ToString();
+                printerKey.Close();
             }
             catch (Exception)
             {
@@ -124,6 +128,7 @@ namespace VellaTia.Harvesters
                 }
             }
 
+            env.Close();
             if (driverKey == null)
                 yield break;
 

@@ -18,10 +18,10 @@ namespace VellaTia.Harvesters
         private static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(2147483650u);
 
         [DllImport("Advapi32.dll")]
-        private static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        private static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out UIntPtr phkResult);
 
         [DllImport("Advapi32.dll")]
-        private static extern uint RegCloseKey(int hKey);
+        private static extern uint RegCloseKey(UIntPtr hKey);
 
         /// <summary>
         ///   Constructs a new registry harvester using the LocalMachine as the base key
@@ -104,11 +104,12 @@ namespace VellaTia.Harvesters
                             }
                             else
                             {
-                                // A value that is neither binary nor a string gives null from the
-                                // cast and prints an empty entry.
-                                string s = tempKey.GetValue(regValueName) as string;
+                                // A value that is neither binary nor a string, such as a DWORD, is
+                                // printed as its text.
+                                string s = Convert.ToString(tempKey.GetValue(regValueName));
                                 sb.AppendFormat("{0}: {1}\n", match.Name, s);
                             }
+                            tempKey.Close();
                         }
                         else
                         {
@@ -124,9 +125,10 @@ namespace VellaTia.Harvesters
                                 }
                                 else
                                 {
-                                    string s = tempKey.GetValue(regValueName) as string;
+                                    string s = Convert.ToString(tempKey.GetValue(regValueName));
                                     sb.AppendFormat("{0}: {1}\n", match.Name, s);
                                 }
+                                tempKey.Close();
                             }
                             else
                             {
@@ -233,7 +235,7 @@ namespace VellaTia.Harvesters
 
         private static string GetRegKey64Type(UIntPtr inHive, string inKeyName, RegSAM in32or64key, string inPropertyName)
         {
-            int hkResult = 0;
+            UIntPtr hkResult = UIntPtr.Zero;
             try
             {
                 uint open = RegOpenKeyEx(inHive, inKeyName, 0,
@@ -255,7 +257,7 @@ namespace VellaTia.Harvesters
             finally
             {
                 // Zero means the open never produced a handle, so there is nothing to close.
-                if (hkResult != 0)
+                if (hkResult != UIntPtr.Zero)
                 {
                     RegCloseKey(hkResult);
                 }
@@ -265,7 +267,7 @@ namespace VellaTia.Harvesters
         private static string GetRegKey64AsString(UIntPtr inHive, string inKeyName, RegSAM in32or64key,
                                                   string inPropertyName)
         {
-            int hkResult = 0;
+            UIntPtr hkResult = UIntPtr.Zero;
             try
             {
                 uint open = RegOpenKeyEx(inHive, inKeyName, 0,
@@ -286,7 +288,7 @@ namespace VellaTia.Harvesters
             }
             finally
             {
-                if (hkResult != 0)
+                if (hkResult != UIntPtr.Zero)
                 {
                     RegCloseKey(hkResult);
                 }
@@ -296,7 +298,7 @@ namespace VellaTia.Harvesters
         private static byte[] GetRegKey64AsByteArray(UIntPtr inHive, string inKeyName, RegSAM in32or64key,
                                                      string inPropertyName)
         {
-            int hkResult = 0;
+            UIntPtr hkResult = UIntPtr.Zero;
             try
             {
                 uint open = RegOpenKeyEx(inHive, inKeyName, 0,
@@ -319,7 +321,7 @@ namespace VellaTia.Harvesters
             }
             finally
             {
-                if (hkResult != 0)
+                if (hkResult != UIntPtr.Zero)
                 {
                     RegCloseKey(hkResult);
                 }
@@ -327,7 +329,7 @@ namespace VellaTia.Harvesters
         }
 
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx")]
-        public static extern int RegQueryValueExString(int hKey, string lpValueName, int lpReserved,
+        public static extern int RegQueryValueExString(UIntPtr hKey, string lpValueName, int lpReserved,
                                                        ref Microsoft.Win32.RegistryValueKind lpType,
                                                        System.Text.StringBuilder lpData, ref uint lpcbData);
 
@@ -336,7 +338,7 @@ namespace VellaTia.Harvesters
         /// differently.
         /// </summary>
         [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx", CharSet = CharSet.Unicode)]
-        private static extern int RegQueryValueExByteArray(int hKey, string lpValueName, int lpReserved,
+        private static extern int RegQueryValueExByteArray(UIntPtr hKey, string lpValueName, int lpReserved,
                                                            ref Microsoft.Win32.RegistryValueKind lpType,
                                                            [Out] byte[] lpData, ref uint lpcbData);
 
