@@ -49,16 +49,17 @@ namespace VellaTia.Common
 
             // GetResponse throws WebException on error status codes, so failures reach the caller
             // as exceptions.
-            var response = (HttpWebResponse)request.GetResponse();
-            var responseStream = response.GetResponseStream();
-            if (responseStream == null)
-                return string.Empty;
+            // Disposing the response releases the connection, also when reading throws.
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                var responseStream = response.GetResponseStream();
+                if (responseStream == null)
+                    return string.Empty;
 
-            // Closing the response releases the connection; it is not reached when reading throws.
-            var streamReader = new StreamReader(responseStream, Encoding.UTF8);
-            var result = streamReader.ReadToEnd();
-            response.Close();
-            return result;
+                var streamReader = new StreamReader(responseStream, Encoding.UTF8);
+                var result = streamReader.ReadToEnd();
+                return result;
+            }
         }
     }
 }
