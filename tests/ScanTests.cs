@@ -290,7 +290,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MelvizaClient_KeepsTheResultOfEachInstance_AndCancelsTheLookupThatOutlastsTheTimeout()
+        public void MelvizaClient_ReportsATimeoutWhenTheLookupOutlastsIt_AndKeepsTheResultOfEachInstance()
         {
             // A web service that answers "no template" only after the scan's one-second timeout.
             var listener = new HttpListener();
@@ -328,39 +328,10 @@ namespace Tests
                     Assert.All(all.Values, status => Assert.Equal("Error", status));
 
                     var slow = "http://h/?productnumber=" + run + "&productline=sp";
+                    Assert.Equal("Timeout", (string)service.Scan("melvizaclient", "?Services=SFS&Timeout=1&ProductInstances=" + HttpUtility.UrlEncode(slow))["Result"]["Status"]);
                     var timed = statuses(new[] { invalid[0], slow });
                     Assert.Equal("Error", timed[invalid[0]]);
                     Assert.Equal("Timeout", timed[slow]);
-                }
-            }
-            finally
-            {
-                listener.Close();
-            }
-        }
-
-        [Fact]
-        public void MelvizaClient_ReportsATimeoutWhenTheLookupOutlastsIt()
-        {
-            // A web service that answers "no template" only after the scan's one-second timeout.
-            var listener = new HttpListener();
-            var url = "http://localhost:" + WebStandIn.FreePort() + "/";
-            listener.Prefixes.Add(url);
-            listener.Start();
-            new Thread(() =>
-            {
-                var context = listener.GetContext();
-                Thread.Sleep(3000);
-                using (var writer = new StreamWriter(context.Response.OutputStream))
-                    writer.Write("null");
-            }) { IsBackground = true }.Start();
-            try
-            {
-                using (var service = new ServiceDomain(new Uri(url)))
-                {
-                var instance = HttpUtility.UrlEncode("http://h/?productNumber=P" + Guid.NewGuid().ToString("N") + "&productLine=SP");
-                    var result = service.Scan("melvizaclient", "?Services=SFS&Timeout=1&ProductInstances=" + instance)["Result"];
-                    Assert.Equal("Timeout", (string)result["Status"]);
                 }
             }
             finally
