@@ -235,13 +235,14 @@ namespace Tests
                     window.Until(() => world.Status(good, "InstallStatus") == "1");
                     Assert.False(window.Row(bad).ActionButton.Enabled);
                     Assert.False(window.Get<Button>("btnInstallAll").Enabled);
-                    window.Until(() => world.Status(good, "InstallStatus") == "3");
+                    // The buttons come back in list order once the install has ended, just after its status is saved.
+                    window.Until(() => world.Status(good, "InstallStatus") == "3" && window.Row(readme).ActionButton.Enabled);
                     Assert.Equal("Installed: Good", window.Row(good).ProgressTextLabel.Text);
                     Assert.Equal("Reinstall", window.Row(good).ActionButton.Text);
                     Assert.Equal("0", world.Status(good, "MainExitCode"));
 
                     window.Run(() => window.Row(bad).ActionButton.PerformClick());
-                    window.Until(() => world.Status(bad, "InstallStatus") == "4");
+                    window.Until(() => world.Status(bad, "InstallStatus") == "4" && window.Row(readme).ActionButton.Enabled);
                     Assert.Equal("Install failed (3): Bad", window.Row(bad).ProgressTextLabel.Text);
                     Assert.True(window.Row(good).ActionButton.Enabled);
                     Assert.Equal("Good - good.exe\nBad - bad-3.exe\n", System.IO.File.ReadAllText(Path.Combine(world.Downloads, "installs.log")));
