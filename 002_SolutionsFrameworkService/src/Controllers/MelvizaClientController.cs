@@ -168,7 +168,13 @@ namespace SolutionsFrameworkService.Controllers
             {
                 progress = 98;
             }
-            SetResults(progress, DateTime.UtcNow, melvizaResult);
+            // Progress and completion are posted through the thread pool, so a report can arrive
+            // after the last completion; it then leaves the finished scan as it is.
+            lock (_completedResults)
+            {
+                if (_completedResults.Count < Param.ProductInstances.Length)
+                    SetResults(progress, DateTime.UtcNow, melvizaResult);
+            }
         }
 
         protected override string GetKey()
