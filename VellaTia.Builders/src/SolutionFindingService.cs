@@ -60,7 +60,7 @@ namespace VellaTia.Builders
         {
             try
             {
-                var reponse = GetReponse(issueSignature);
+                var reponse = GetResponse(issueSignature);
                 // A JSON "null" or empty body deserializes to null, which gives an empty array too.
                 var result = JsonConvert.DeserializeObject<SolutionDocument[]>(reponse);
                 return result ?? new SolutionDocument[0];

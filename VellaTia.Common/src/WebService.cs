@@ -36,7 +36,7 @@ namespace VellaTia.Common
         /// Replaces any query on the base address with the given one and returns the body read as
         /// UTF-8.
         /// </summary>
-        protected virtual string GetReponse(string query)
+        protected virtual string GetResponse(string query)
         {
             var uriBuilder = new UriBuilder(BaseUri) { Query = query };
             var uri = uriBuilder.ToString();

@@ -14,7 +14,7 @@ namespace VellaTia.Controller
 		public HarvesterTemplate GetHarvesterTemplates(string productQuery)
 		{
 			// The product query is passed through to the base call unchanged.
-			string jsonString = GetReponse(productQuery);
+			string jsonString = GetResponse(productQuery);
 
 			// An empty or null reply yields null, not an exception.
 			return JsonConvert.DeserializeObject<HarvesterTemplate>(jsonString);

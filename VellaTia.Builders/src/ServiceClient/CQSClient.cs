@@ -17,7 +17,7 @@ namespace VellaTia.Builders.ServiceClient
         {
             try
             {
-                var serviceResponse = GetReponse(cqsQuery);
+                var serviceResponse = GetResponse(cqsQuery);
                 var cqsResult = JsonConvert.DeserializeObject<IEnumerable<CQSResult>>(serviceResponse);
                 return cqsResult;
             }
