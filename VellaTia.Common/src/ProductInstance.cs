@@ -29,14 +29,14 @@ namespace VellaTia.Common
                 // The address group stops at the first question mark or hash; the query group
                 // takes everything up to the hash, so a fragment is dropped.
                 var regex = new Regex(
-                    "^(?<AbsolutionUriWithNoQuery>(https?|file|usb):///?[^\\?#]+)\\??(?<Query>[^#]*)?",
+                    "^(?<AbsoluteUriWithNoQuery>(https?|file|usb):///?[^\\?#]+)\\??(?<Query>[^#]*)?",
                     RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.IgnorePatternWhitespace);
                 var match = regex.Match(originalString);
 
                 if (match.Success)
                 {
                     _bIsValid = true;
-                    _address = match.Groups["AbsolutionUriWithNoQuery"].Value;
+                    _address = match.Groups["AbsoluteUriWithNoQuery"].Value;
                     _queryString = match.Groups["Query"].Value;
 
                     // Each field takes the first match anywhere in the query, so "xproductNumber="
