@@ -78,13 +78,11 @@ namespace VellaTia.Common
 
             var result = new ParseData<T>();
 
-            var left = source;
-
-            for (int leftListIndex = 0; leftListIndex < left.Values.Count; leftListIndex++)
+            for (int sourceListIndex = 0; sourceListIndex < source.Values.Count; sourceListIndex++)
             {
-                foreach (var rList in delta.Values)
+                foreach (var deltaList in delta.Values)
                 {
-                    result.Values.Add(left.Values[leftListIndex].AsQueryable().Concat(rList).ToList());
+                    result.Values.Add(source.Values[sourceListIndex].Concat(deltaList).ToList());
                 }
             }
             return result;

@@ -57,8 +57,7 @@ namespace VellaTia.Common
                     return string.Empty;
 
                 var streamReader = new StreamReader(responseStream, Encoding.UTF8);
-                var result = streamReader.ReadToEnd();
-                return result;
+                return streamReader.ReadToEnd();
             }
         }
     }
