@@ -85,14 +85,14 @@ namespace VellaTia.Harvesters
                         var index = fileName.LastIndexOf('\\');
                         // The 32-bit view under Wow6432Node is tried before the native SOFTWARE
                         // key.
-                        var regKeyWom64 = String.Format("SOFTWARE\\Wow6432Node\\{0}", fileName.Substring(0, index));
+                        var regKeyWow64 = String.Format("SOFTWARE\\Wow6432Node\\{0}", fileName.Substring(0, index));
                         var regKey = String.Format("SOFTWARE\\{0}", fileName.Substring(0, index));
                         // Everything after the last backslash is the value name, e.g.
                         // "Vendor\App\InstallDate" gives key "Vendor\App" and value "InstallDate".
                         var regValueName = fileName.Substring(index + 1, fileName.Length - index - 1);
 
                         //get att from reg
-                        var tempKey = root.OpenSubKey(regKeyWom64, false);
+                        var tempKey = root.OpenSubKey(regKeyWow64, false);
                         if (tempKey != null)
                         {
                             if (tempKey.GetValue(regValueName) != null &&
