@@ -31,14 +31,14 @@ namespace VellaTia.Harvesters
                 yield break;
 
             RegistryKey printerKey = null;
-            RegistryKey tmpPrinterKey;
+            RegistryKey candidateKey;
             var driverDataConstant = "";
             var ipKeyConstant = "";
             var ipAddress = "";
 
             foreach (var subkeyName in printers.GetSubKeyNames())
             {
-                tmpPrinterKey = printers.OpenSubKey(subkeyName);
+                candidateKey = printers.OpenSubKey(subkeyName);
                 driverDataConstant = "";
                 ipKeyConstant = "";
 
@@ -62,11 +62,11 @@ namespace VellaTia.Harvesters
                 {
                     // A missing subkey or value throws NullReferenceException, caught below so
                     // that printer is skipped.
-                    ipAddress = tmpPrinterKey.OpenSubKey(driverDataConstant).GetValue(ipKeyConstant).ToString();
+                    ipAddress = candidateKey.OpenSubKey(driverDataConstant).GetValue(ipKeyConstant).ToString();
 
                     if (ipAddress.ToUpperInvariant().Contains(uri.Host.ToUpperInvariant()))
                     {
-                        printerKey = tmpPrinterKey;
+                        printerKey = candidateKey;
                         break;
                     }
                 }
@@ -75,8 +75,8 @@ namespace VellaTia.Harvesters
                     //Some printers don't have one or the other of the above keys.
                     // Just ignore this exception and move on.
                 }
-                if (tmpPrinterKey != null)
-                    tmpPrinterKey.Close();
+                if (candidateKey != null)
+                    candidateKey.Close();
             }
             printers.Close();
 
