@@ -60,8 +60,8 @@ namespace VellaTia.Harvesters
             if (ledmIo == null || ledmIo.VerifyAddress() == null) yield break;
             if (templateFiles != null)
             {
-                var templateFileList = templateFiles.Select(x => x.FileName);
-                foreach (var file in templateFileList)
+                var templateFileNames = templateFiles.Select(x => x.FileName);
+                foreach (var file in templateFileNames)
                 {
                     HarvestedFile hFile = null;
                     try
