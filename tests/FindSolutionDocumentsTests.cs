@@ -132,7 +132,7 @@ namespace Tests
             var run = new Run();
             controller.FindSolutionDocumentsProgressChanged += (s, e) => { lock (run.Progress) run.Progress.Add(e); };
             controller.FindSolutionDocumentsCompleted += (s, e) => { run.Completed = e; run.Done.Set(); };
-            controller.FindSolutionDocumentsAysnc(instance);
+            controller.FindSolutionDocumentsAsync(instance);
             Assert.True(run.Done.WaitOne(30000));
             // Progress is posted through the thread pool, so the last one may come after completion.
             for (var i = 0; i < 100 && run.Completed.Error == null; i++)
@@ -155,7 +155,7 @@ namespace Tests
         }
 
         [Fact]
-        public void FindSolutionDocumentsAysnc_ReportsProgressAndCompletesWithTheDocuments()
+        public void FindSolutionDocumentsAsync_ReportsProgressAndCompletesWithTheDocuments()
         {
             var run = RunAsync(_world.Controller("sfs"), _world.Instance);
 
@@ -206,9 +206,9 @@ namespace Tests
             var done = new ManualResetEvent(false);
             controller.FindSolutionDocumentsCompleted += (s, e) => { completed = e; done.Set(); };
 
-            controller.FindSolutionDocumentsAysnc(_world.Instance);
+            controller.FindSolutionDocumentsAsync(_world.Instance);
             Assert.True(templates.Asked.WaitOne(30000));
-            Assert.Throws<ArgumentException>(() => controller.FindSolutionDocumentsAysnc(_world.Instance));
+            Assert.Throws<ArgumentException>(() => controller.FindSolutionDocumentsAsync(_world.Instance));
             controller.CancelFindSolutionDocumentsAsync(_world.Instance);
             templates.Release.Set();
 

@@ -207,11 +207,11 @@ namespace VellaTia.Controller
         #endregion
 
         /// <summary>
-        /// Finds solution documents aysnc.
+        /// Finds solution documents async.
         /// </summary>
         /// <param name="productInstance">The product instance.</param>
         /// <returns></returns>
-        public IAsyncResult FindSolutionDocumentsAysnc(string productInstance)
+        public IAsyncResult FindSolutionDocumentsAsync(string productInstance)
         {
             // The operation captures the caller's synchronization context. Progress and completion
             // callbacks are then marshalled back to that thread, for example the UI thread.
@@ -243,7 +243,7 @@ namespace VellaTia.Controller
         }
 
         /// <summary>
-        /// Cancels the find solution documents aysnc.
+        /// Cancels the find solution documents async.
         /// </summary>
         /// <param name="taskId">The task id.</param>
         public void CancelFindSolutionDocumentsAsync(object taskId)

@@ -69,7 +69,7 @@ namespace SolutionsFrameworkService.Controllers
             
             var tasks = Param.ProductInstances
                 .Select(productInstance => 
-                _controller.FindSolutionDocumentsAysnc(HttpUtility.UrlDecode(productInstance.ToString()))).ToList();
+                _controller.FindSolutionDocumentsAsync(HttpUtility.UrlDecode(productInstance.ToString()))).ToList();
 
             // WaitAny returns the lowest signalled index; that handle is then taken out of the list,
             // so each lookup is counted once.
