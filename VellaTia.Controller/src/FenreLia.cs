@@ -41,10 +41,10 @@ namespace VellaTia.Controller
         /// when nobody has subscribed.
         /// </summary>
         private EventHandler<FindSolutionsCompletedEventArgs> _findSolutionDocumentsCompleted =
-            (param0, param1) => { };
+            (sender, e) => { };
 
         private EventHandler<FindSolutionProgressChangedEventArgs> _findSolutionDocumentsProgressChanged =
-            (param0, param1) => { };
+            (sender, e) => { };
 
         #endregion
 
@@ -456,14 +456,14 @@ namespace VellaTia.Controller
         private Dictionary<string, List<object>> FindSolutionDocuments(string productInstance, AsyncOperation asyncOp)
         {
             var returnValue = new Dictionary<string, List<object>>();
-            var retries = 0;
+            var runs = 0;
 
-            // The retries counter makes the body run at most once. Cancellation is checked only
+            // The runs counter makes the body run at most once. Cancellation is checked only
             // before the body starts, not between its steps.
-            while ((asyncOp == null && retries == 0) ||
-                (asyncOp != null && !TaskCanceled(asyncOp.UserSuppliedState) && retries == 0))
+            while ((asyncOp == null && runs == 0) ||
+                (asyncOp != null && !TaskCanceled(asyncOp.UserSuppliedState) && runs == 0))
             {
-                retries++;
+                runs++;
 
                 PostSolutionProgress(1, "Finding document started ...", returnValue, asyncOp);
 
@@ -616,17 +616,17 @@ namespace VellaTia.Controller
 
                 // Several template builders may share a builder name. Their outputs are merged
                 // into one list below.
-                foreach (var tempBuilderId in parsedFiles)
+                foreach (var builderValues in parsedFiles)
                 {
                     finishedIndex++;
 
                     // One builder instance is configured per template builder entry, with the
                     // environment, the product instance and the record limit from the template.
-                    var builder = BuilderFactory.Find(tempBuilderId.Key.Service);
+                    var builder = BuilderFactory.Find(builderValues.Key.Service);
                     // A service with no registered builder is logged and skipped; the others still run.
                     if (builder == null)
                     {
-                        Logger.ErrorFormat("Cannot find builder with name {0}.", tempBuilderId.Key.Service);
+                        Logger.ErrorFormat("Cannot find builder with name {0}.", builderValues.Key.Service);
                         continue;
                     }
 
@@ -635,21 +635,21 @@ namespace VellaTia.Controller
                     builder.MaxRecordCount = harvesterTemplate.RecordCount;
 
                     var valueListForTheBuilder = new List<object>();
-                    valueListForTheBuilder.AddRange(builder.Build(tempBuilderId.Value));
+                    valueListForTheBuilder.AddRange(builder.Build(builderValues.Value));
 
                     Logger.DebugExpensive(() =>
                     {
                         var s = new StringBuilder();
-                        s.AppendFormat("Output for builder {0}-{1}:\r\n", tempBuilderId.Key.Service, tempBuilderId.Key.Description);
+                        s.AppendFormat("Output for builder {0}-{1}:\r\n", builderValues.Key.Service, builderValues.Key.Description);
                         foreach (var item in valueListForTheBuilder)
                             s.AppendLine("\t" + Newtonsoft.Json.JsonConvert.SerializeObject(item));
                         return s.ToString();
                     });
 
-                    List<object> tempValue;
-                    if (returnValue.TryGetValue(builder.Name, out tempValue))
+                    List<object> builderDocuments;
+                    if (returnValue.TryGetValue(builder.Name, out builderDocuments))
                     {
-                        tempValue.AddRange(valueListForTheBuilder);
+                        builderDocuments.AddRange(valueListForTheBuilder);
                     }
                     else
                     {
@@ -687,13 +687,13 @@ namespace VellaTia.Controller
                 )
             );
 
-            var completedArgs = new FindSolutionProgressChangedEventArgs(
+            var progressArgs = new FindSolutionProgressChangedEventArgs(
                 percent,
                 message,
                 foundDocuments,
                 op.UserSuppliedState);
 
-            op.Post(this._onFindSolutionDocumentsProgressReportCallback, completedArgs);
+            op.Post(this._onFindSolutionDocumentsProgressReportCallback, progressArgs);
 
             // Yields briefly after each post so the receiving thread gets a chance to process it.
             Thread.Sleep(1);
@@ -715,25 +715,25 @@ namespace VellaTia.Controller
 
                 // One harvester call per source. The harvester is expected to return files in the
                 // same order as the templates it was given.
-                foreach (var complex in builder.Files.GroupBy(f => f.Source))
+                foreach (var sourceTemplates in builder.Files.GroupBy(f => f.Source))
                 {
                     IHarvester harvester;
 
                     // A cache miss asks the factory. A source with no registered harvester is
                     // logged and its files are skipped, but the other sources still run.
-                    if (!harvesterCache.TryGetValue(complex.Key, out harvester))
+                    if (!harvesterCache.TryGetValue(sourceTemplates.Key, out harvester))
                     {
                         // create a harvester for each set of templates
-                        harvester = HarvesterFactory.Find(complex.Key);
+                        harvester = HarvesterFactory.Find(sourceTemplates.Key);
                         if (harvester == null)
                         {
-                            Logger.ErrorFormat("Cannot find harvester with name {0}.", complex.Key);
+                            Logger.ErrorFormat("Cannot find harvester with name {0}.", sourceTemplates.Key);
                             continue;
                         }
                     }
 
-                    var templates = complex.GetEnumerator();
-                    var harvestedFiles = harvester.HarvestFiles(productInstance, complex);
+                    var templates = sourceTemplates.GetEnumerator();
+                    var harvestedFiles = harvester.HarvestFiles(productInstance, sourceTemplates);
                     var files = harvestedFiles.GetEnumerator();
                     // Pairs templates and files by position. It stops at the shorter sequence, so
                     // surplus templates or files are dropped.
@@ -741,9 +741,9 @@ namespace VellaTia.Controller
                     {
                         try
                         {
-                            var hasThis = templates.MoveNext();
-                            var hasNext = files.MoveNext();
-                            if (!hasThis || !hasNext) break;
+                            var hasTemplate = templates.MoveNext();
+                            var hasFile = files.MoveNext();
+                            if (!hasTemplate || !hasFile) break;
                             harvesterPairs.Add(new HarvesterPair()
                             {
                                 Template = templates.Current,
