@@ -237,9 +237,7 @@ namespace VellaTia.Controller
 
             // Runs the worker on a thread-pool thread through the delegate's asynchronous invoke.
             // Results arrive through the completed event, not through the returned IAsyncResult.
-            var ar = workerDelegate.BeginInvoke(productInstance, asyncOp, null, null);
-
-            return ar;
+            return workerDelegate.BeginInvoke(productInstance, asyncOp, null, null);
         }
 
         /// <summary>
