@@ -103,8 +103,8 @@ namespace VellaTia.Builders
             try
             {
 
-                var QariProxyClient = new QariProxyClient(EnvironmentUri);
-                QariProxyClient.Upload(fileNameWithPath);
+                var qariProxyClient = new QariProxyClient(EnvironmentUri);
+                qariProxyClient.Upload(fileNameWithPath);
 
             }
             catch (Exception ex)

@@ -9,11 +9,11 @@ namespace VellaTia.Builders
     /// </summary>
     class QariProxyClient
     {
-        readonly Uri _quariServicePath;
+        readonly Uri _qariServicePath;
 
         public QariProxyClient(Uri baseUri)
         {
-            _quariServicePath = BuildQariProxyServicePath(baseUri);
+            _qariServicePath = BuildQariProxyServicePath(baseUri);
         }
 
         private Uri BuildQariProxyServicePath(Uri baseUri)
@@ -28,7 +28,7 @@ namespace VellaTia.Builders
         {
             using (var client = new WebClient())
             {
-                client.UploadFile(_quariServicePath, file);
+                client.UploadFile(_qariServicePath, file);
             }
         }
     }
