@@ -138,15 +138,15 @@ namespace VellaTia.Builders
         {
             var productNumber = default(string);
             var serialNumber = default(string);
-            foreach (var dateItem in parseData.Values.SelectMany(dateItem => dateItem))
+            foreach (var dataItem in parseData.Values.SelectMany(group => group))
             {
-                switch (dateItem.Key.ToLowerInvariant())
+                switch (dataItem.Key.ToLowerInvariant())
                 {
                     case "productnumber":
-                        productNumber = dateItem.Value;
+                        productNumber = dataItem.Value;
                         break;
                     case "serialnumber":
-                        serialNumber = dateItem.Value;
+                        serialNumber = dataItem.Value;
                         break;
                 }
             }

@@ -35,9 +35,9 @@ namespace VellaTia.Builders
                 // Gives "lc-cc-CC", e.g. LanguageCode "EN" and CountryCode "us" give "en-us-US".
                 // Throws if either code is null; the catch below then logs it.
                 string languageInfo = string.Format("{0}-{1}-{2}", ProductInstance.LanguageCode.ToLower(), ProductInstance.CountryCode.ToLower(), ProductInstance.CountryCode.ToUpper());
-                IEnumerable<IFile> filename = ParseXmlFiles(parseData);
+                IEnumerable<IFile> files = ParseXmlFiles(parseData);
                 
-                return  ocvService.Upload(filename, languageInfo,ProductInstance.Client);
+                return  ocvService.Upload(files, languageInfo,ProductInstance.Client);
             }
             catch (Exception ex)
             {
