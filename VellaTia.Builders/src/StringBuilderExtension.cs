@@ -3,7 +3,7 @@ using System.Text;
 
 namespace VellaTia.Builders
 {
-    static class ListExtension
+    static class StringBuilderExtension
     {
         /// <summary>
         /// Writes "key=value&amp;", or "key=value" when appendTrailingAmpersand is false; the value
