@@ -60,9 +60,9 @@ namespace VellaTia.Builders
         {
             try
             {
-                var reponse = GetResponse(issueSignature);
+                var response = GetResponse(issueSignature);
                 // A JSON "null" or empty body deserializes to null, which gives an empty array too.
-                var result = JsonConvert.DeserializeObject<SolutionDocument[]>(reponse);
+                var result = JsonConvert.DeserializeObject<SolutionDocument[]>(response);
                 return result ?? new SolutionDocument[0];
             }
             catch (Exception)
