@@ -80,7 +80,7 @@ namespace SolutionsFrameworkService.Controllers
             {
                 if (string.IsNullOrEmpty(xml))
                 {
-                    SetResults(100, DateTime.UtcNow, new Exception(ErrorCodes.AclmXmlExmpty));
+                    SetResults(100, DateTime.UtcNow, new Exception(ErrorCodes.AclmXmlEmpty));
                     return;
                 }
 

@@ -3,7 +3,7 @@ namespace SolutionsFrameworkService.Models
     public class ErrorCodes
     {
         public static readonly string DeviceDetectionError = "device_detection_error";
-        public static readonly string AclmXmlExmpty = "aclm_xml_empty";
+        public static readonly string AclmXmlEmpty = "aclm_xml_empty";
         public static readonly string AclmParseError = "aclm_xml_parse_error";
         public static readonly string AclmUnknownError = "aclm_unknown_error";
         public static readonly string MelvizaClientError = "idfclient_error";
