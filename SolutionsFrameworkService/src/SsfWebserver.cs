@@ -46,9 +46,9 @@ namespace SolutionsFrameworkService
             // Plug-in assemblies come first and the service's own assembly comes last. Because the
             // router picks the first matching type, a plug-in controller takes precedence over a
             // built-in one of the same name.
-            var assems = LoadControllerPlugins().ToList();
-            assems.Add(Assembly.GetAssembly(typeof(IController)));
-            Router = new ReflectionRouter(assems.ToArray());
+            var assemblies = LoadControllerPlugins().ToList();
+            assemblies.Add(Assembly.GetAssembly(typeof(IController)));
+            Router = new ReflectionRouter(assemblies.ToArray());
 
             // Ignore favicon requests until we do them.
             Router.IgnoreRoute("favicon.ico");
@@ -86,14 +86,14 @@ namespace SolutionsFrameworkService
                 excluder, signedCheckerHp
             };
 
-            var loaderSignedWithHp = new AssemblyLoader();
+            var assemblyLoader = new AssemblyLoader();
             var loadedAssemblyValidators = new List<DynamicLoading.Interfaces.ILoadedAssemblyValidator>
             {
                 new LoadedAssemblySignedCheckerHP(),
                 new ImplementsInterfaceChecker(typeof(IController))
             };
 
-            var loader = new DynamicAssemblyLoader(loaderSignedWithHp, finder, assemblyFileValidators, loadedAssemblyValidators);
+            var loader = new DynamicAssemblyLoader(assemblyLoader, finder, assemblyFileValidators, loadedAssemblyValidators);
             return loader.LoadValidatedAssemblies();
         }
 

@@ -38,7 +38,7 @@ namespace SolutionsFrameworkService.DynamicLoading
         {
             // All() stops at the first validator that rejects, so the validators run in list
             // order. An empty validator list accepts every file.
-            return filesToValidate.Where(loadedAssembly => _assemblyFileValidators.All(x => x.Validate(loadedAssembly)));
+            return filesToValidate.Where(assemblyFile => _assemblyFileValidators.All(x => x.Validate(assemblyFile)));
         }
 
         private IEnumerable<Assembly> GetValidatedLoadedAssemblies(IEnumerable<Assembly> loadedAssembliesToValidate)
@@ -49,14 +49,14 @@ namespace SolutionsFrameworkService.DynamicLoading
         private IEnumerable<Assembly> LoadFiles(IEnumerable<string> filesToLoad)
         {
             var loadedAssemblies = new List<Assembly>();
-            Assembly assemblyToLoad;
+            Assembly loadedAssembly;
             foreach (var assemblyFile in filesToLoad)
             {
                 try
                 {
-                    assemblyToLoad = _loader.Load(assemblyFile);
+                    loadedAssembly = _loader.Load(assemblyFile);
                     Logger.DebugFormat("Assembly {0} loaded.", assemblyFile);
-                    loadedAssemblies.Add(assemblyToLoad);
+                    loadedAssemblies.Add(loadedAssembly);
                 }
                 catch (Exception ex)
                 {

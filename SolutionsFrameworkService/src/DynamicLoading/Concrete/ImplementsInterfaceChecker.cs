@@ -20,21 +20,21 @@ namespace SolutionsFrameworkService.DynamicLoading.Concrete
 
         public bool Validate(Assembly loadedAssemblyToValidate)
         {
-            return AssemblyContainsIController(loadedAssemblyToValidate);
+            return AssemblyImplementsInterface(loadedAssemblyToValidate);
         }
 
-        public bool AssemblyContainsIController(Assembly assemblyFile)
+        public bool AssemblyImplementsInterface(Assembly assembly)
         {
             try
             {
-                return assemblyFile.GetTypes().Where(s => !s.IsAbstract).Any(
+                return assembly.GetTypes().Where(s => !s.IsAbstract).Any(
                     s => s.GetInterfaces().Any(x => x == _typeToCheckFor));
             }
             catch (Exception ex)
             {
                 Logger.Warn(
                     string.Format("Unable to determine whether assembly {0}, contains {1}",
-                        Path.GetFileName(assemblyFile.Location), _typeToCheckFor.Name), ex);
+                        Path.GetFileName(assembly.Location), _typeToCheckFor.Name), ex);
                 return false;
             }
         }
