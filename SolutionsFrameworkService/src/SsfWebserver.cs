@@ -205,7 +205,7 @@ namespace SolutionsFrameworkService
                     response.ContentType = "application/javascript";
                     // JSONP always answers 200 so the script tag runs the callback, even when the
                     // wrapped result carries an error code.
-                    response.StatusCode = 200;
+                    response.StatusCode = (int)HttpStatusCode.OK;
 
                     serializedWrappedOutput = string.Format("{0}({1});", jsonpCallback, serializedWrappedOutput);
 
@@ -213,7 +213,7 @@ namespace SolutionsFrameworkService
                     // plain JSON error body is sent with status 400.
                     if (!_validJsonPCallback.IsMatch(jsonpCallback))
                     {
-                        response.StatusCode = 400;
+                        response.StatusCode = (int)HttpStatusCode.BadRequest;
                         Logger.WarnFormat("Invalid jsonp callback function.");
                         wrappedOutput = new WrappedResult
                         {
@@ -222,7 +222,7 @@ namespace SolutionsFrameworkService
                             Progress = -1,
                             ResultDate = DateTime.UtcNow,
                             Result = "Invalid jsonp callback function.",
-                            Status = Utilities.GetStatusValueByCode(400)
+                            Status = Utilities.GetStatusValueByCode((int)HttpStatusCode.BadRequest)
                         };
                         serializedWrappedOutput = JsonConvert.SerializeObject(wrappedOutput);
                     }
@@ -293,7 +293,7 @@ namespace SolutionsFrameworkService
 
             if (routeArgs.Length == 0)
             {
-                throw new ControllerNotProvidedException(404, "No controller provided.");
+                throw new ControllerNotProvidedException((int)HttpStatusCode.NotFound, "No controller provided.");
             }
 
             var controllerName = routeArgs[0];
@@ -302,7 +302,7 @@ namespace SolutionsFrameworkService
 
             if (controller == null)
             {
-                throw new ControllerNotFoundException(404, String.Format("Unable to find controller for '{0}'", controllerName));
+                throw new ControllerNotFoundException((int)HttpStatusCode.NotFound, String.Format("Unable to find controller for '{0}'", controllerName));
             }
 
             // With no second segment, the action name is null and the dispatcher decides what that
@@ -315,7 +315,7 @@ namespace SolutionsFrameworkService
             {
                 if (!Dispatcher.TryPerformAction(controller, actionName, out result))
                 {
-                    throw new ActionNotFoundException(404, String.Format("Could not find action '{0}'.", actionName));
+                    throw new ActionNotFoundException((int)HttpStatusCode.NotFound, String.Format("Could not find action '{0}'.", actionName));
                 }
             }
             catch (Exception ex)
@@ -326,7 +326,7 @@ namespace SolutionsFrameworkService
                     throw;
 
                 var message = String.Format("Error performing action '{0}' in controller '{1}", actionName, controllerName);
-                throw new ActionFailedException(400, ex, message);
+                throw new ActionFailedException((int)HttpStatusCode.BadRequest, ex, message);
             }
 
             return result;

@@ -64,7 +64,7 @@ namespace SolutionsFrameworkService.Controllers
 
         public virtual object DefaultAction()
         {
-            throw new HttpException(404, "No default action.");
+            throw new HttpException((int)HttpStatusCode.NotFound, "No default action.");
         }
 
         /// <summary>
