@@ -22,8 +22,8 @@ namespace SolutionsFrameworkService.Controllers
         private AclmControl.AclmControl _aclmControl;
         private readonly string _aclmControlFileName = ConfigurationManager.AppSettings["AclmControlFileName"];
 
-        public AclmController(string prodParams, ICache<ScanResult> cache, HttpListenerRequest request)
-            : base(prodParams, cache, request)
+        public AclmController(string queryString, ICache<ScanResult> cache, HttpListenerRequest request)
+            : base(queryString, cache, request)
         {
             // Three minutes without a progress update marks the scan as crashed in Results().
             MaxTimeBetweenResults = new TimeSpan(00, 3, 00); // This should be shorter than sfs' timeout

@@ -22,8 +22,8 @@ namespace SolutionsFrameworkService.Controllers
         /// calls on each progress update.
         /// </summary>
         private readonly List<IdentificationResult> _identifiedDevices = new List<IdentificationResult>();
-        public IdentificationController(string prodParams, ICache<ScanResult> cache, HttpListenerRequest request) 
-            : base(prodParams, cache, request)
+        public IdentificationController(string queryString, ICache<ScanResult> cache, HttpListenerRequest request) 
+            : base(queryString, cache, request)
         {
             // Four minutes without a progress update marks the scan as crashed in Results().
             MaxTimeBetweenResults = new TimeSpan(00, 4, 00); // This should be shorter than sfs' timeout

@@ -73,18 +73,18 @@ namespace SolutionsFrameworkService.Controllers
 
             // WaitAny returns the lowest signalled index; that handle is then taken out of the list,
             // so each lookup is counted once.
-            var asyncResultsList = tasks.Select(asyncResult => asyncResult.AsyncWaitHandle).ToList();
+            var waitHandles = tasks.Select(asyncResult => asyncResult.AsyncWaitHandle).ToList();
 
-            var asyncResultCount = asyncResultsList.Count;
+            var asyncResultCount = waitHandles.Count;
             int signaledHandle;
 
             do
             {
                 // WaitAny accepts at most 64 handles, so it waits on the first 64 still running.
-                signaledHandle = WaitHandle.WaitAny(asyncResultsList.Take(64).ToArray(), Param.Timeout * 1000, false);
+                signaledHandle = WaitHandle.WaitAny(waitHandles.Take(64).ToArray(), Param.Timeout * 1000, false);
                 if (signaledHandle != WaitHandle.WaitTimeout)
                 {
-                    asyncResultsList.RemoveAt(signaledHandle);
+                    waitHandles.RemoveAt(signaledHandle);
                     asyncResultCount--;
                 }
             } while (asyncResultCount > 0 && signaledHandle != WaitHandle.WaitTimeout);

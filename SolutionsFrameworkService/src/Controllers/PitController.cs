@@ -16,7 +16,7 @@ namespace SolutionsFrameworkService.Controllers
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof (PitController));
 
-        private readonly string _SWLSEnvironmentUri = ConfigurationManager.AppSettings["SoftwareLookupServiceBaseUri"];
+        private readonly string _softwareLookupServiceBaseUri = ConfigurationManager.AppSettings["SoftwareLookupServiceBaseUri"];
         public PitController(string queryString, ICache<ScanResult> cache, HttpListenerRequest request)
             : base(queryString,cache,request)
         {
@@ -43,9 +43,9 @@ namespace SolutionsFrameworkService.Controllers
             try
             {
 
-                var searchToSwls = new ProductIdentificationClient(new Uri(_SWLSEnvironmentUri));
+                var swlsClient = new ProductIdentificationClient(new Uri(_softwareLookupServiceBaseUri));
 
-                var swlsResults = searchToSwls.CallSoftwareLookupService(new PitArgs
+                var swlsResults = swlsClient.CallSoftwareLookupService(new PitArgs
                 {
                     CC = Param.CC,
                    Client = Param.Client,

@@ -15,7 +15,7 @@ namespace SolutionsFrameworkService.Controllers
         private DeviceDetection _deviceDetector;
         private readonly string _deviceDetectionFileName = ConfigurationManager.AppSettings["DeviceDetectionFileName"];
 
-        public ProductDetectionController(string prodParams, ICache<ScanResult> cache, HttpListenerRequest request)  : base(prodParams, cache, request)
+        public ProductDetectionController(string queryString, ICache<ScanResult> cache, HttpListenerRequest request)  : base(queryString, cache, request)
         {
             // Four minutes without a progress update marks the scan as crashed in Results().
             MaxTimeBetweenResults = new TimeSpan(00, 4, 00); // This should be shorter than sfs' timeout 
