@@ -96,8 +96,8 @@ namespace SolutionsFrameworkService.Models
         public string BuildCacheKey()
         {
             // Start with '-' to delimit the cache key.
-            const string result = "-";
-            string builtCacheKeyValue = result + _address + "?";
+            const string delimiter = "-";
+            string builtCacheKeyValue = delimiter + _address + "?";
 
             foreach (var key in (_originalQueryKeyValuePairs.AllKeys.OrderBy(x => x)))
             {

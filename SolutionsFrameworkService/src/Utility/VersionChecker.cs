@@ -18,7 +18,7 @@ namespace SolutionsFrameworkService.Utility
         /// Returns the VersionString of the first product related to the upgrade code. Returns
         /// "0.0" if an exception is thrown.
         /// </summary>
-        public static string GetInstallerVersion(string UpgradeCode)
+        public static string GetInstallerVersion(string upgradeCode)
         {
             try
             {
@@ -30,12 +30,12 @@ namespace SolutionsFrameworkService.Utility
                 productCode.EnsureCapacity(256);
                 productVersion.EnsureCapacity(256);
 
-                int versionLeft = productVersion.Capacity;
+                int versionBufferSize = productVersion.Capacity;
 
                 // Index 0 reads only the first related product. The return codes are not checked.
-                MsiEnumRelatedProducts(UpgradeCode, 0, 0, productCode);
+                MsiEnumRelatedProducts(upgradeCode, 0, 0, productCode);
 
-                MsiGetProductInfo(productCode.ToString(), "VersionString", productVersion, ref versionLeft);
+                MsiGetProductInfo(productCode.ToString(), "VersionString", productVersion, ref versionBufferSize);
 
                 return productVersion.ToString();
             }
