@@ -115,7 +115,7 @@ namespace SolutionsFrameworkService.Controllers
                 var result = new ProductSolution
                 {
                     ProductInstance = e.TaskId as string,
-                    Solutions = (Dictionary<string, List<object>>)e.FoundDocuments,
+                    Solutions = e.FoundDocuments,
                     EventDetails = e.Error != null ? string.Format("{0}\n{1}", e.Error.Message, e.Error.StackTrace) : ""
                 };
 
@@ -156,7 +156,7 @@ namespace SolutionsFrameworkService.Controllers
             var result = new ProductSolution
             {
                 ProductInstance = e.TaskId as string,
-                Solutions = (Dictionary<string, List<object>>)e.FoundDocuments,
+                Solutions = e.FoundDocuments,
                 EventDetails = e.EventDetails
             };
 
