@@ -1,7 +1,7 @@
 namespace SolutionsFrameworkService.Controllers
 {
     /// <summary>
-    /// Implemented by controllers whose work can be forced to run again through the Force flag.
+    /// Implemented by the parameters of scans whose work can be forced to run again through the Force flag.
     /// </summary>
     interface IForceable
     {
