@@ -220,7 +220,7 @@ namespace Tests
                 Assert.Equal("7", d.MainExitCode);
                 Assert.Equal(new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), d.DownloadJobId);
                 Assert.True(d.IsInstaller);
-                Assert.Equal(CommonUtils.DownloadsFolder + "\\Driver - SETUP.EXE", d.LocalfilePath);
+                Assert.Equal(CommonUtils.DownloadsFolder + "\\Driver - SETUP.EXE", d.LocalFilePath);
                 Assert.Equal("(SETUP.EXE)", vm.FileTextLabel.Text);
 
                 d.DownloadStatus = WebDownloaderInstaller.DownloadStatusType.Cancelled;

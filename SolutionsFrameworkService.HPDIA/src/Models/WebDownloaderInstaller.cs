@@ -74,7 +74,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
         public CommonUtils.IsYieldCancelled AbortAction;
 
         public string RemoteFileUrl;
-        public string LocalfilePath;
+        public string LocalFilePath;
         public string FileTitle;
         public string LaunchPoint;
         public string CallingProcess;
@@ -199,7 +199,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
                 DownloadSize = length >= 0 ? (UInt64)length : DownloadSizeAdvisory;
                 Raise(OnDownloadSizeRetrieved);
 
-                if (length >= 0 && File.Exists(LocalfilePath) && new FileInfo(LocalfilePath).Length == length)
+                if (length >= 0 && File.Exists(LocalFilePath) && new FileInfo(LocalFilePath).Length == length)
                 {
                     DownloadStatus = DownloadStatusType.AlreadyDownloaded;
                     return;
@@ -212,7 +212,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
                 int lastPercent = -1;
                 byte[] buffer = new byte[65536];
                 using (Stream input = response.GetResponseStream())
-                using (FileStream output = new FileStream(LocalfilePath, FileMode.Create, FileAccess.Write))
+                using (FileStream output = new FileStream(LocalFilePath, FileMode.Create, FileAccess.Write))
                 {
                     int read;
                     while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
@@ -239,8 +239,8 @@ namespace SolutionsFrameworkService.HPDIA.Models
         {
             try
             {
-                if (DownloadStatus == DownloadStatusType.Downloading && File.Exists(LocalfilePath))
-                    File.Delete(LocalfilePath);
+                if (DownloadStatus == DownloadStatusType.Downloading && File.Exists(LocalFilePath))
+                    File.Delete(LocalFilePath);
             }
             catch { }
         }
@@ -254,7 +254,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
             ErrorText = string.Empty;
             MainExitCode = null;
             SubExitCode = null;
-            if (!File.Exists(LocalfilePath))
+            if (!File.Exists(LocalFilePath))
             {
                 InstallStatus = InstallStatusType.FileNotFound;
                 Raise(OnInstallFileNotFound);
@@ -264,7 +264,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
             {
                 try
                 {
-                    Process.Start(LocalfilePath);
+                    Process.Start(LocalFilePath);
                     InstallStatus = InstallStatusType.Installed;
                     Raise(OnInstallComplete);
                 }
@@ -282,7 +282,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
             Raise(OnInstallInit);
             try
             {
-                using (Process installer = Process.Start(LocalfilePath))
+                using (Process installer = Process.Start(LocalFilePath))
                 {
                     while (!installer.HasExited)
                     {
@@ -315,7 +315,7 @@ namespace SolutionsFrameworkService.HPDIA.Models
         {
             Thread waiter = new Thread(() =>
             {
-                foreach (Process running in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(LocalfilePath)))
+                foreach (Process running in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(LocalFilePath)))
                 {
                     try
                     {

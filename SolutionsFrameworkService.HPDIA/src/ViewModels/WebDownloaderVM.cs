@@ -242,7 +242,7 @@ namespace SolutionsFrameworkService.HPDIA.ViewModels
 						Downloader.IsInstaller = true;
 			}
 
-            Downloader.LocalfilePath = CommonUtils.DownloadsFolder + "\\" + MakeSafeFilename(Downloader.FileTitle + " - " + fileNameOnly, ' ');
+            Downloader.LocalFilePath = CommonUtils.DownloadsFolder + "\\" + MakeSafeFilename(Downloader.FileTitle + " - " + fileNameOnly, ' ');
 
             FileTextLabel = fileText;
             FileTextLabel.Text = "(" + fileNameOnly + ")";
