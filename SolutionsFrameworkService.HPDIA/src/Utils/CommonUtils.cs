@@ -54,7 +54,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
             }
         }
 
-        public static string Set64BitPath()
+        public static string Get64BitPath()
         {
             return Environment.Is64BitOperatingSystem ? "Wow6432Node" : string.Empty;
         }

@@ -79,7 +79,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
             // HPDIA_Trans.xml before localization is set up.
             Properties.Resources.ResourceManager.GetStream("HPDIA_Trans.xml");
             DebugLog.Initialize(
-                "SOFTWARE\\" + Utils.CommonUtils.Set64BitPath() + "\\MellaDor\\CPSS\\ActiveCheck", 
+                "SOFTWARE\\" + Utils.CommonUtils.Get64BitPath() + "\\MellaDor\\CPSS\\ActiveCheck", 
                 Utils.CommonUtils.AppDataFolder,
                 "HPDIA");
             if (DebugLog.isDebug) DebugLog.debugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
