@@ -46,10 +46,10 @@ namespace SolutionsFrameworkService.HPDIA.Utils
         foreach(ManagementObject mo in computerSystem)
         {
           // Lower-cased so every match below is case-insensitive.
-          string tempInfo = mo["Manufacturer"].ToString().ToLower();
+          string manufacturer = mo["Manufacturer"].ToString().ToLower();
           //lets make sure this is an IXVEVO device
-          if(tempInfo.IndexOf(" hp ", 0, tempInfo.Length) > 0 || tempInfo.IndexOf("velvito-calmelix") > -1
-                  || tempInfo.IndexOf("velvito calmelix") > -1 || tempInfo.StartsWith("hp") || tempInfo.IndexOf("solvorix") > -1)
+          if(manufacturer.IndexOf(" hp ", 0, manufacturer.Length) > 0 || manufacturer.IndexOf("velvito-calmelix") > -1
+                  || manufacturer.IndexOf("velvito calmelix") > -1 || manufacturer.StartsWith("hp") || manufacturer.IndexOf("solvorix") > -1)
           {
             // Never reset to false, so a match on any instance leaves the flag set.
             IsHPMachine = true;
@@ -65,8 +65,8 @@ namespace SolutionsFrameworkService.HPDIA.Utils
       //PRODUCT NUMBER
       try
       {
-        using (ManagementObjectCollection MotherboardConfig = WmiCall("wmi", "Select * from MS_SystemInformation"))
-        foreach(ManagementObject mo in MotherboardConfig)
+        using (ManagementObjectCollection systemInformation = WmiCall("wmi", "Select * from MS_SystemInformation"))
+        foreach(ManagementObject mo in systemInformation)
         {
           ProductNumber = mo["SystemSKU"].ToString();
           if(DebugLog.isDebug)

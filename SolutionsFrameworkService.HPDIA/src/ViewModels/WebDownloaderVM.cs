@@ -151,9 +151,9 @@ namespace SolutionsFrameworkService.HPDIA.ViewModels
             {
                 // Values outside 0 to 100 are ignored, so the progress bar is never given an
                 // out-of-range value from the file.
-                int intEnumValue = Convert.ToInt16(DownloadProgressNode.InnerText);
-                if (intEnumValue >= 0 && intEnumValue <= 100)
-                    DownloadProgress = intEnumValue;
+                int progressValue = Convert.ToInt16(DownloadProgressNode.InnerText);
+                if (progressValue >= 0 && progressValue <= 100)
+                    DownloadProgress = progressValue;
             }
 
             XmlNode DownloadStartNode = hpdiaFileNode.SelectSingleNode("DownloadStart");
@@ -237,8 +237,8 @@ namespace SolutionsFrameworkService.HPDIA.ViewModels
 				// installer. A name with no dot skips this check and stays a non-installer.
 				string Extension = fileNameOnly.Substring(fileNameOnly.LastIndexOf(".") + 1).ToLower();
 				string[] InstallerTypes = { "exe", "msi", "msp", "msu", "p2" };
-				foreach (string Type in InstallerTypes)
-					if (Type == Extension)
+				foreach (string installerType in InstallerTypes)
+					if (installerType == Extension)
 						Downloader.IsInstaller = true;
 			}
 
@@ -373,8 +373,8 @@ namespace SolutionsFrameworkService.HPDIA.ViewModels
         /// <returns>string that can be used to save a file</returns>
         private string MakeSafeFilename(string filename, char replaceChar)
         {
-            foreach (char Char in Path.GetInvalidFileNameChars())
-                filename = filename.Replace(Char, replaceChar);
+            foreach (char invalidChar in Path.GetInvalidFileNameChars())
+                filename = filename.Replace(invalidChar, replaceChar);
 
             return filename;
         }

@@ -685,21 +685,21 @@ namespace SolutionsFrameworkService.HPDIA.Views
 
         private void webDownloaderVM_OnDownloadProgress(object sender)
         {
-            // Only items whose status is exactly Downloading are counted. sum is the number of
-            // such items and numerator is the total of their progress bar values.
-            int sum = 0;
+            // Only items whose status is exactly Downloading are counted. downloadingCount is the
+            // number of such items and numerator is the total of their progress bar values.
+            int downloadingCount = 0;
             int numerator = 0;
             foreach (ViewModels.WebDownloaderVM vm in downloadVMList)
             {
                 if (vm.Downloader.DownloadStatus == Models.WebDownloaderInstaller.DownloadStatusType.Downloading)
                 {
-                    sum++;
+                    downloadingCount++;
                     numerator = numerator + vm.ProgressBarStatus.Value;
                 }
             }
             Utils.Windows7TaskbarExtension.SetProgressState(this, Utils.Windows7TaskbarState.Normal);
             //normalize progress to downloading items only
-            Utils.Windows7TaskbarExtension.SetProgressValue(this, numerator / sum, 100);
+            Utils.Windows7TaskbarExtension.SetProgressValue(this, numerator / downloadingCount, 100);
         }
 
         private void webDownloaderVM_OnInstallInit(object sender)
