@@ -114,7 +114,7 @@ namespace SolutionsFrameworkService.HPDIA.Controls
 
             // Fraction of the range filled; with min 20, max 70 and val 45 it is 0.5. An empty
             // range (min equal to max) fills nothing.
-            float percent = max == min ? 0 : (float)(val - min) / (float)(max - min);
+            float percent = max == min ? 0 : (float)(val - min) / (max - min);
             Rectangle rect = this.ClientRectangle;
             rect.Width = (int)(rect.Width * percent);
             if (ProgressBarRenderer.IsSupported)

@@ -100,11 +100,11 @@ namespace SolutionsFrameworkService.HPDIA.Utils
           }
           if(downloader.MainExitCode != null)
           {
-            query.Append("&f12=" + downloader.MainExitCode.ToString());
+            query.Append("&f12=" + downloader.MainExitCode);
           }
           if(downloader.SubExitCode != null)
           {
-            query.Append("&f13=" + downloader.SubExitCode.ToString());
+            query.Append("&f13=" + downloader.SubExitCode);
           }
           // f14 is appended only when there is error text, so an empty error leaves the key out
           // entirely.

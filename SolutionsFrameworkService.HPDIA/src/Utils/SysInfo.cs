@@ -28,7 +28,7 @@ namespace SolutionsFrameworkService.HPDIA.Utils
         foreach(ManagementObject mo in nameCollection)
         {
           OSVersion = new Version(Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor,
-            (Int32)Convert.ToInt16(mo["OperatingSystemSKU"]), (mo["OSArchitecture"].ToString().Contains("32")) ? 32 : 64);
+            Convert.ToInt16(mo["OperatingSystemSKU"]), (mo["OSArchitecture"].ToString().Contains("32")) ? 32 : 64);
           // Only the first operating system instance is used.
           break;
         }

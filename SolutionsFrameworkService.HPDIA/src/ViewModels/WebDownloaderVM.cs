@@ -682,9 +682,9 @@ namespace SolutionsFrameworkService.HPDIA.ViewModels
                     // Exit codes are written only when present; a null leaves any stored value in
                     // place.
                     if(Downloader.MainExitCode != null)
-                        XmlUtils.AddOrUpdateXmlNode(ref xDoc, "MainExitCode", Downloader.MainExitCode.ToString(), HPDIAFileNode);
+                        XmlUtils.AddOrUpdateXmlNode(ref xDoc, "MainExitCode", Downloader.MainExitCode, HPDIAFileNode);
                     if(Downloader.SubExitCode != null)
-                        XmlUtils.AddOrUpdateXmlNode(ref xDoc, "SubExitCode", Downloader.SubExitCode.ToString(), HPDIAFileNode);
+                        XmlUtils.AddOrUpdateXmlNode(ref xDoc, "SubExitCode", Downloader.SubExitCode, HPDIAFileNode);
                 }
                 
                 XmlUtils.LoadOrSaveXMLDoc(ref xDoc, CommonUtils.HPDIADataXmlFile);

@@ -82,7 +82,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
                 "SOFTWARE\\" + Utils.CommonUtils.Get64BitPath() + "\\MellaDor\\CPSS\\ActiveCheck", 
                 Utils.CommonUtils.AppDataFolder,
                 "HPDIA");
-            if (DebugLog.isDebug) DebugLog.debugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============", DebugLog.IndentType.None);
+            if (DebugLog.isDebug) DebugLog.debugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============", DebugLog.IndentType.None);
             // The window is shown only when the data file exists and BootStrapper succeeds. In
             // every other case the form closes before it is shown.
             if (File.Exists(Utils.CommonUtils.HPDIADataXmlFile))
@@ -1575,7 +1575,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
                 }
             }
             UpdateXmlDataProperties("FeedbackResponse", FeedbackResponse.ToString());
-            UpdateXmlDataProperties("FeedbackComment", FeedbackComment.ToString());
+            UpdateXmlDataProperties("FeedbackComment", FeedbackComment);
         }
 
         private void lnkFeedback_Click(object sender, EventArgs e)
