@@ -545,7 +545,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
                 webDownloaderVM.OnDownloadComplete += webDownloaderVM_OnDownloadComplete;
                 webDownloaderVM.OnInstallInit += webDownloaderVM_OnInstallInit;
                 webDownloaderVM.OnInstallComplete += webDownloaderVM_OnInstallComplete;
-                // new event gives overall progress bar status
+                // this event gives the overall progress bar status
                 webDownloaderVM.OnDownloadProgress += webDownloaderVM_OnDownloadProgress;
 
                 // A new download means not everything is downloaded any more. This is set before
