@@ -355,7 +355,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
             else
             {
                 tmrRefresh.Enabled = false;
-                CollectSysInfAsynch();
+                CollectSysInfoAsync();
                 Utils.WindowForeground.BringToFront(this);
                 if (downloadVMList != null && downloadVMList.Count > 0)
                 {
@@ -374,7 +374,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
         /// At most one background collection thread is ever started. SendReport joins it before
         /// sending.
         /// </summary>
-        private void CollectSysInfAsynch()
+        private void CollectSysInfoAsync()
         {
             if (sysInfoThread == null)
             {
@@ -650,7 +650,7 @@ namespace SolutionsFrameworkService.HPDIA.Views
         {
             tmrRebootProcessor.Enabled = false;
             if (DebugLog.isDebug) DebugLog.debugMessage("tmrRebootProcessor_Tick: IsInstallAll=" + IsInstallAll, DebugLog.IndentType.None);
-            CollectSysInfAsynch();
+            CollectSysInfoAsync();
             int installing = -1;
             // Because installing is assigned during the loop, only items after the last Installing
             // item seen so far are clicked.
@@ -726,10 +726,10 @@ namespace SolutionsFrameworkService.HPDIA.Views
         /// </summary>
         private void SendLogForAttempt(object sender)
         {
-            ViewModels.WebDownloaderVM dwnldr = (ViewModels.WebDownloaderVM)sender;
+            ViewModels.WebDownloaderVM vm = (ViewModels.WebDownloaderVM)sender;
             Thread sendLogThread = new Thread(() =>
             {
-                Utils.Reporting.SendIISLog(dwnldr.Downloader, (int)dwnldr.AttemptTypeValue, IsRestartFromRunOnce);
+                Utils.Reporting.SendIISLog(vm.Downloader, (int)vm.AttemptTypeValue, IsRestartFromRunOnce);
             });
             sendLogThread.Start();
             if (sendLogThreadList == null)
@@ -1051,11 +1051,11 @@ namespace SolutionsFrameworkService.HPDIA.Views
                 }
                 else
                 {
-                    ExitPrompt pm = new ExitPrompt();
-                    Utils.Localization.Instance.SetRTLMode(pm);
-                    pm.Text = this.Text;
-                    pm.Icon = Icon;
-                    DialogResult result = pm.ShowDialog();
+                    ExitPrompt prompt = new ExitPrompt();
+                    Utils.Localization.Instance.SetRTLMode(prompt);
+                    prompt.Text = this.Text;
+                    prompt.Icon = Icon;
+                    DialogResult result = prompt.ShowDialog();
 
                     switch (result)
                     {
@@ -1396,23 +1396,23 @@ namespace SolutionsFrameworkService.HPDIA.Views
                 case Models.WebDownloaderInstaller.DownloadStatusType.AlreadyDownloaded:
                     //Install button
                     //disable all buttons temporarily before installing, one installer at a time
-                    foreach (ViewModels.WebDownloaderVM TempWebDownloaderVM in downloadVMList)
+                    foreach (ViewModels.WebDownloaderVM vm in downloadVMList)
                     {
-                        if (TempWebDownloaderVM.Downloader.DownloadStatus >= Models.WebDownloaderInstaller.DownloadStatusType.Downloaded)
+                        if (vm.Downloader.DownloadStatus >= Models.WebDownloaderInstaller.DownloadStatusType.Downloaded)
                         {
-                            TempWebDownloaderVM.ActionButton.Enabled = false;
-                            TempWebDownloaderVM.UpdateHPDIAFileNode();
+                            vm.ActionButton.Enabled = false;
+                            vm.UpdateHPDIAFileNode();
                         }
                     }
                     btnInstallAll.Enabled = false;
                     // Items that are already past NotInstalled are opened or reinstalled rather
                     // than installed fresh.
                     theVM.InstallOrOpen(theVM.Downloader.InstallStatus > Models.WebDownloaderInstaller.InstallStatusType.NotInstalled);
-                    foreach (ViewModels.WebDownloaderVM TempWebDownloaderVM in downloadVMList)
+                    foreach (ViewModels.WebDownloaderVM vm in downloadVMList)
                     {
-                        if (TempWebDownloaderVM.Downloader.DownloadStatus >= Models.WebDownloaderInstaller.DownloadStatusType.Downloaded)
+                        if (vm.Downloader.DownloadStatus >= Models.WebDownloaderInstaller.DownloadStatusType.Downloaded)
                         {
-                            TempWebDownloaderVM.ActionButton.Enabled = true;
+                            vm.ActionButton.Enabled = true;
                         }
                     }
                     SetInstallAllButtonState();
